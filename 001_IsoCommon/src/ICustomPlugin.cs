@@ -1,5 +1,4 @@
 using IrrlichtLime.Core;
-using IrrlichtLime.GUI;
 using IrrlichtLime.Scene;
 
 namespace Iso.Common

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using IrrlichtLime;
 using IrrlichtLime.Core;
 using IrrlichtLime.Video;
-using IrrlichtLime.GUI;
 using IrrlichtLime.Scene;
 
 namespace Iso.Common

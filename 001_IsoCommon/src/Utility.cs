@@ -15,7 +15,6 @@ using IrrlichtLime;
 using IrrlichtLime.Core;
 using IrrlichtLime.Scene;
 using IrrlichtLime.Video;
-using IrrlichtLime.GUI;
 
 using Color = IrrlichtLime.Video.Color;
 
@@ -37,13 +36,13 @@ namespace Iso.Common
 
         public static int Wrap(this int val, int min, int max)
         {
-           // Integer division truncates toward zero, so negative offsets land below min and are
+           // Integer division truncates toward zero, so offsets below min stay below it and are
            // lifted once by the check below. Example: Wrap(370,0,360) gives 10, Wrap(-10,0,360)
-           // gives 350. Max itself maps back to min; max equal to min divides by zero.
+           // gives 350 and Wrap(5,10,20) gives 15. Max itself maps back to min; max equal to min
+           // divides by zero.
            int ret = val - ((val - min) / (max - min)) * (max - min);
 
-           // Tests against zero rather than min, so this lift is only correct when min is 0.
-           if (ret < 0)
+           if (ret < min)
                ret = ret + max - min;
 
            return ret;
@@ -51,11 +50,10 @@ namespace Iso.Common
 
         public static float Wrap(this float val, float min, float max)
         {
-            // Unlike the int version the division here is not truncated, so for any finite input
-            // with max not equal to min this expression reduces to min (up to rounding).
-            float ret = val - ((val - min) / (max - min)) * (max - min);
+            // The quotient is truncated as in the int version.
+            float ret = val - (float)Math.Truncate((val - min) / (max - min)) * (max - min);
 
-            if (ret < 0)
+            if (ret < min)
                 ret = ret + max - min;
 
             return ret;

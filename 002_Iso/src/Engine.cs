@@ -73,7 +73,7 @@ namespace Iso
                 Utility.PreloadGraphics();
                 timeline = new Timed.Timeline();
                 // LoadScene only queues the scene. It is loaded at the top of the first loop pass.
-                LoadScene(new VoxelTest());
+                LoadScene(args.Length > 0 ? (IScene)new Scene(args[0]) : new VoxelTest());
                 then = device.Timer.Time;
                 while (device.Run())
                 {

@@ -112,7 +112,7 @@ namespace Iso
                     tempPosX += (float)Math.Sin(Utility.ToRadians(orientation + 45f)) * Engine.delta * speed;
                     tempPosZ += (float)Math.Cos(Utility.ToRadians(orientation + 45f)) * Engine.delta * speed;
 
-                    temp = sprite.sceneNode.Position + new Vector3Df(tempPosX - offset.X, 0, tempPosZ - offset.Z);
+                    temp = sprite.sceneNode.Position + new Vector3Df(tempPosX + offset.X, 0, tempPosZ - offset.Z);
 
                     if (Collision(temp))
                     {
@@ -325,10 +325,10 @@ namespace Iso
         /// </summary>
         public bool Collision(Vector3Df pos)
         {
-            if (Utility.PointInPolygon(Engine.currentScene.collisionsInverse.ToArray(), new Vector2Df(pos.X, pos.Z)))
+            if (Utility.PointInPolygon(((Scene)Engine.currentScene).collisionsInverse.ToArray(), new Vector2Df(pos.X, pos.Z)))
                 return !colActive;
 
-            if (!Utility.PointInPolygon(Engine.currentScene.collisions.ToArray(), new Vector2Df(pos.X, pos.Z)))
+            if (!Utility.PointInPolygon(((Scene)Engine.currentScene).collisions.ToArray(), new Vector2Df(pos.X, pos.Z)))
                 return !colActive;
 
             return true;

@@ -606,6 +606,7 @@ namespace Iso
 
 		public static void RemoveNPC(string name)
 		{
+			((Scene)Engine.currentScene).npcs[name].Remove();
 			((Scene)Engine.currentScene).npcs.Remove(name);
 		}
 
@@ -665,7 +666,8 @@ namespace Iso
 
 		public static void RemoveTrigger(string function, Vector3Df position, float size, int type)
 		{
-			((Scene)Engine.currentScene).triggers.Remove(new PositionTrigger(position, size, function, type));
+			List<PositionTrigger> triggers = ((Scene)Engine.currentScene).triggers;
+			triggers.Remove(triggers.Find(t => t.function == function && t.position == position && t.size == size && t.type == type));
 		}
 
 		public static void AddMenu(string name, string function, string font, float size,

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using IrrlichtLime;
 using IrrlichtLime.Core;
-using IrrlichtLime.GUI;
 using IrrlichtLime.Video;
 using IrrlichtLime.Scene;
 using LuaInterface;
@@ -39,7 +38,7 @@ namespace Iso
             this.facingCamera = facingCamera;
             // Loads timing and animation ranges before the mesh is built; if the text file is
             // absent the sprite is static and animations stays null.
-            LoadInfoTXT("data\\spritesheets\\" + name + ".txt");
+            LoadInfoTXT("data/spritesheets/" + name + ".txt");
 
             // The quad is centred on X and stands on its bottom edge, so the node position is the
             // sprite's feet.
@@ -146,7 +145,7 @@ namespace Iso
 
             if (animated)
             {
-                if (currentAnimation != null && (currentAnimation.loop || isFinished))
+                if (currentAnimation != null && (currentAnimation.loop || !isFinished))
                 {
                     uint currentTime = Engine.device.Timer.RealTime - startTime;
                     // Frame index counts whole frame durations since startTime from begin; with
@@ -167,7 +166,11 @@ namespace Iso
                             startTime = Engine.device.Timer.RealTime;
                         }
                         else
+                        {
+                            // A one-shot stays on its last frame once it has finished.
+                            lastI = i = (uint)currentAnimation.end;
                             isFinished = true;
+                        }
                     }
                     else
                     {
@@ -236,7 +239,7 @@ namespace Iso
             // its size.
             tex = Engine.device.VideoDriver.GetTexture("data/spritesheets/" + name + ".png");    
 
-            LoadInfoTXT("data\\spritesheets\\" + name + ".txt");
+            LoadInfoTXT("data/spritesheets/" + name + ".txt");
 
             isFinished = false;
         }
@@ -287,7 +290,7 @@ namespace Iso
         {
             if (animated)
             {
-                if (currentAnimation != null && (currentAnimation.loop || isFinished))
+                if (currentAnimation != null && (currentAnimation.loop || !isFinished))
                 {
                     uint currentTime = Engine.device.Timer.RealTime - startTime;
                     uint i = (currentTime / timePerFrame) + (uint)currentAnimation.begin;
@@ -302,7 +305,11 @@ namespace Iso
                             startTime = Engine.device.Timer.RealTime;
                         }
                         else
+                        {
+                            // A one-shot stays on its last frame once it has finished.
+                            lastI = i = (uint)currentAnimation.end;
                             isFinished = true;
+                        }
                     }
                     else
                     {

@@ -17,13 +17,14 @@ namespace Iso
         }
 
         /// <summary>
-        /// Maps val into the range min to max using integer division. With min 0: Wrap(370, 0, 360)
-        /// = 10 and Wrap(-30, 0, 360) = 330. max equal to min throws DivideByZeroException.
+        /// Maps val into the range min to max with a truncated quotient: Wrap(370, 0, 360) = 10,
+        /// Wrap(-30, 0, 360) = 330 and Wrap(5, 10, 20) = 15. max equal to min throws
+        /// DivideByZeroException in the int form.
         /// </summary>
         public static int Wrap(this int val, int min, int max)
         {
             int v = val - (((val - min) / (max - min)) * (max - min));
-            if (v < 0)
+            if (v < min)
                 v = v + max - min;
 
             return v;
@@ -31,8 +32,8 @@ namespace Iso
 
         public static float Wrap(this float val, float min, float max)
         {
-            float v = val - (((val - min) / (max - min)) * (max - min));
-            if (v < 0f)
+            float v = val - ((float)Math.Truncate((val - min) / (max - min)) * (max - min));
+            if (v < min)
                 v = v + max - min;
 
             return v;
@@ -165,7 +166,7 @@ namespace Iso
             Engine.device.VideoDriver.Draw2DImage(Engine.device.VideoDriver.GetTexture("data/ui/ninepatch1.png"), new Recti(rect.LowerRightCorner.X - 32, rect.UpperLeftCorner.Y + 32, rect.LowerRightCorner.X, rect.LowerRightCorner.Y - 32), new Recti(0, 0, -32, rect.Height - 64));
 
             Engine.device.VideoDriver.Draw2DImage(Engine.device.VideoDriver.GetTexture("data/ui/ninepatch2.png"), new Recti(rect.UpperLeftCorner.X + 32, rect.UpperLeftCorner.Y, rect.LowerRightCorner.X - 32, rect.UpperLeftCorner.Y + 32), new Recti(0, 0, rect.Width - 64, 32));
-            Engine.device.VideoDriver.Draw2DImage(Engine.device.VideoDriver.GetTexture("data/ui/ninepatch2.png"), new Recti(rect.UpperLeftCorner.X + 32, rect.LowerRightCorner.Y - 32, rect.LowerRightCorner.X - 32, rect.LowerRightCorner.Y), new Recti(0, 0, rect.Height - 64, -32));
+            Engine.device.VideoDriver.Draw2DImage(Engine.device.VideoDriver.GetTexture("data/ui/ninepatch2.png"), new Recti(rect.UpperLeftCorner.X + 32, rect.LowerRightCorner.Y - 32, rect.LowerRightCorner.X - 32, rect.LowerRightCorner.Y), new Recti(0, 0, rect.Width - 64, -32));
 
             Engine.device.VideoDriver.Draw2DImage(Engine.device.VideoDriver.GetTexture("data/ui/ninepatch3.png"), new Recti(rect.UpperLeftCorner + 32, rect.LowerRightCorner - 32), new Recti(0, 0, rect.Width - 32, rect.Height - 32));
         }

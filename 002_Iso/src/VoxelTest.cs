@@ -77,8 +77,8 @@ namespace Iso
             {
                 for (int y = 0; y < sy; y++)
                 {
-                    // The bounds check limits z to the grid depth. continue only advances z, so
-                    // the last non-empty voxel along z is the one written.
+                    // The bounds check limits z to the grid depth. break stops at the first
+                    // non-empty voxel along z, so the nearest one is written.
                     for (int z = 0; z < 50; z++)
                     {
                         if (x < voxels.Length && y < voxels[0].Length && z < voxels[0][0].Length)
@@ -86,7 +86,7 @@ namespace Iso
                             if (voxels[x][y][z] != new Color(0, 0, 0, 0))
                             {
                                 screenbits[y * sx + x] = (int)voxels[x][y][z].ARGB;
-                                continue;
+                                break;
                             }
                         }
                     }
@@ -102,6 +102,10 @@ namespace Iso
             }
 
             Engine.device.SceneManager.DrawAll();
+
+            // A new texture is made every frame, so it is removed once drawn over the frame.
+            Engine.device.VideoDriver.Draw2DImage(bits, new Vector2Di(0, 0));
+            Engine.device.VideoDriver.RemoveTexture(bits);
 
             Engine.device.VideoDriver.EndScene();
         }

@@ -184,11 +184,11 @@ namespace Iso
 
             // A PNG takes priority over a JPG; with neither file, the plane stays in the scene but
             // is hidden.
-            if (File.Exists("data\\field\\" + name + "\\0.png"))
+            if (File.Exists("data/field/" + name + "/0.png"))
             {
                 basePlane.SetMaterialTexture(0, Engine.device.VideoDriver.GetTexture("data/field/" + name + "/0.png"));
             }
-            else if (File.Exists("data\\field\\" + name + "\\0.jpg"))
+            else if (File.Exists("data/field/" + name + "/0.jpg"))
             {
                 basePlane.SetMaterialTexture(0, Engine.device.VideoDriver.GetTexture("data/field/" + name + "/0.jpg"));
             }
@@ -200,11 +200,11 @@ namespace Iso
             sel = Engine.device.SceneManager.CreateTriangleSelector(basePlane.Mesh, basePlane);
 
             // If both back.jpg and back.png exist, the PNG wins because it is loaded second.
-            if (File.Exists("data\\field\\" + name + "\\back.jpg"))
+            if (File.Exists("data/field/" + name + "/back.jpg"))
             {
                 back = Engine.device.VideoDriver.GetTexture("data/field/" + name + "/back.jpg");
             }
-            if (File.Exists("data\\field\\" + name + "\\back.png"))
+            if (File.Exists("data/field/" + name + "/back.png"))
             {
                 back = Engine.device.VideoDriver.GetTexture("data/field/" + name + "/back.png");
             }
@@ -217,7 +217,7 @@ namespace Iso
             forePlane.SetMaterialFlag(MaterialFlag.BilinearFilter, false);
             forePlane.SetMaterialType(MaterialType.TransparentAlphaChannel);
 
-            if (File.Exists("data\\field\\" + name + "\\1.png"))
+            if (File.Exists("data/field/" + name + "/1.png"))
             {
                 forePlane.SetMaterialTexture(0, Engine.device.VideoDriver.GetTexture("data/field/" + name + "/1.png"));
             }
@@ -256,6 +256,8 @@ namespace Iso
             // are then looked up as name.Update, name.KeyEvent and name.MouseEvent.
             Engine.lua.NewTable(name);
             Engine.lua.DoFile("data/field/" + name + "/scripts.lua");
+            if (player != null && startPos != null)
+                player.sprite.sceneNode.Position = startPos;
             // Subscribed here and unsubscribed in Unload; each Load without a matching Unload adds
             // another handler.
             Engine.device.OnEvent += new IrrlichtDevice.EventHandler(device_OnEvent);
@@ -335,13 +337,13 @@ namespace Iso
             {
                 a.Update();
             }
-            // The index goes up after a RemoveAt as well, so the trigger that slides into that
-            // slot is not checked until the next frame.
+            // i steps back after a RemoveAt, so the trigger that slides into that slot is checked
+            // in the same frame.
             for (int i = 0;i<triggers.Count;i++)
 			{
                 // A result of 2 means the trigger is removed from the list.
                 if(triggers[i].Check(player.sprite.sceneNode.Position)==2)
-                    triggers.RemoveAt(i);
+                    triggers.RemoveAt(i--);
             }
             foreach (FieldNPC fn in npcs.Values)
             {
@@ -429,10 +431,10 @@ namespace Iso
 
                     // A newline goes in front of each point except the first, so the file never
                     // ends in an empty line that Load would fail to parse.
-                    if (File.ReadAllText("data\\field\\" + name + "\\collisions.txt") == "")
-                        File.AppendAllText("data\\field\\" + name + "\\collisions.txt", player.sprite.sceneNode.Position.X.ToString(System.Globalization.CultureInfo.InvariantCulture) + ";" + player.sprite.sceneNode.Position.Z.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                    if (File.ReadAllText("data/field/" + name + "/collisions.txt") == "")
+                        File.AppendAllText("data/field/" + name + "/collisions.txt", player.sprite.sceneNode.Position.X.ToString(System.Globalization.CultureInfo.InvariantCulture) + ";" + player.sprite.sceneNode.Position.Z.ToString(System.Globalization.CultureInfo.InvariantCulture));
                     else
-                        File.AppendAllText("data\\field\\" + name + "\\collisions.txt", "\n" + player.sprite.sceneNode.Position.X.ToString(System.Globalization.CultureInfo.InvariantCulture) + ";" + player.sprite.sceneNode.Position.Z.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                        File.AppendAllText("data/field/" + name + "/collisions.txt", "\n" + player.sprite.sceneNode.Position.X.ToString(System.Globalization.CultureInfo.InvariantCulture) + ";" + player.sprite.sceneNode.Position.Z.ToString(System.Globalization.CultureInfo.InvariantCulture));
                     Keyboard.Reset();
                 }
             }
@@ -448,10 +450,10 @@ namespace Iso
                     node.SetMaterialFlag(MaterialFlag.Lighting, false);
 
                     // Same newline rule as collisions.txt, applied to the inverse file.
-                    if (File.ReadAllText("data\\field\\" + name + "\\collisionsInverse.txt") == "")
-                        File.AppendAllText("data\\field\\" + name + "\\collisionsInverse.txt", player.sprite.sceneNode.Position.X.ToString(System.Globalization.CultureInfo.InvariantCulture) + ";" + player.sprite.sceneNode.Position.Z.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                    if (File.ReadAllText("data/field/" + name + "/collisionsInverse.txt") == "")
+                        File.AppendAllText("data/field/" + name + "/collisionsInverse.txt", player.sprite.sceneNode.Position.X.ToString(System.Globalization.CultureInfo.InvariantCulture) + ";" + player.sprite.sceneNode.Position.Z.ToString(System.Globalization.CultureInfo.InvariantCulture));
                     else
-                        File.AppendAllText("data\\field\\" + name + "\\collisionsInverse.txt", "\n" + player.sprite.sceneNode.Position.X.ToString(System.Globalization.CultureInfo.InvariantCulture) + ";" + player.sprite.sceneNode.Position.Z.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                        File.AppendAllText("data/field/" + name + "/collisionsInverse.txt", "\n" + player.sprite.sceneNode.Position.X.ToString(System.Globalization.CultureInfo.InvariantCulture) + ";" + player.sprite.sceneNode.Position.Z.ToString(System.Globalization.CultureInfo.InvariantCulture));
                     Keyboard.Reset();
                 }
             }

@@ -30,13 +30,13 @@ namespace Iso.Core
         uint startTime;
         uint lastI;
 
-        public AnimatedSprite(string name, Dimension2Df size, Vector3Df position, float rotation, bool facingCamera)
+        public AnimatedSprite(string name, Dimension2Df size, Vector3Df position, float rotation, bool facingCamera = false)
         {
             this.name = name;
             this.facingCamera = facingCamera;
             // When the .txt is missing, animated stays false, animations stays null and
             // SetAnimation will throw; the whole texture is shown instead.
-            LoadInfoTXT(Engine.baseData + @"spritesheets\" + name + ".txt");
+            LoadInfoTXT(Engine.baseData + @"spritesheets/" + name + ".txt");
 
             float halfWidth = size.Width / 2f;
 
@@ -129,9 +129,9 @@ namespace Iso.Core
 
             if(animated)
             {
-                // A non-looping animation keeps advancing only after it has been flagged finished;
-                // otherwise the last computed frame in lastI is redrawn.
-                if (currentAnimation != null && (currentAnimation.loop || isFinished))
+                // A non-looping animation advances until it has finished; after that its last
+                // frame, kept in lastI, is redrawn.
+                if (currentAnimation != null && (currentAnimation.loop || !isFinished))
                 {
                     uint elapsed = Engine.device.Timer.RealTime - startTime;
                     // Frame index counts from the animation's begin cell: with timePerFrame 100
@@ -153,7 +153,11 @@ namespace Iso.Core
                             startTime = Engine.device.Timer.RealTime;
                         }
                         else
+                        {
+                            // A one-shot stays on its last frame once it has finished.
+                            lastI = i = (uint)currentAnimation.end;
                             isFinished = true;
+                        }
                     }
                     else
                     {
@@ -220,7 +224,7 @@ namespace Iso.Core
 
             tex = Engine.device.VideoDriver.GetTexture(Engine.baseData + @"spritesheets/" + name + ".png");
 
-            LoadInfoTXT(Engine.baseData + @"spritesheets\" + name + ".txt");
+            LoadInfoTXT(Engine.baseData + @"spritesheets/" + name + ".txt");
 
             isFinished = false;
         }
@@ -266,7 +270,7 @@ namespace Iso.Core
         {
             if (animated)
             {
-                if (currentAnimation != null && (currentAnimation.loop || isFinished))
+                if (currentAnimation != null && (currentAnimation.loop || !isFinished))
                 {
                     uint elapsed = Engine.device.Timer.RealTime - startTime;
                     uint i = elapsed / timePerFrame + (uint)currentAnimation.begin;
@@ -282,7 +286,11 @@ namespace Iso.Core
                             startTime = Engine.device.Timer.RealTime;
                         }
                         else
+                        {
+                            // A one-shot stays on its last frame once it has finished.
+                            lastI = i = (uint)currentAnimation.end;
                             isFinished = true;
+                        }
                     }
                     else
                     {

@@ -90,7 +90,7 @@ namespace Iso.Core
                     tempPosX += (float)Math.Sin(Utility.ToRadians(orientation + 45f)) * Engine.delta * speed;
                     tempPosZ += (float)Math.Cos(Utility.ToRadians(orientation + 45f)) * Engine.delta * speed;
 
-                    pos = sprite.sceneNode.Position + new Vector3Df(tempPosX - offset.X, 0f, tempPosZ - offset.Z);
+                    pos = sprite.sceneNode.Position + new Vector3Df(tempPosX + offset.X, 0f, tempPosZ - offset.Z);
 
                     if (Collision(pos))
                     {

@@ -609,6 +609,7 @@ namespace Iso.Core
         public static void RemoveNPC(string name)
         {
             Scene scene = (Scene)Engine.currentScene;
+            scene.npcs[name].Remove();
             scene.npcs.Remove(name);
         }
 
@@ -679,7 +680,7 @@ namespace Iso.Core
         public static void RemoveTrigger(string function, Vector3Df position, float size, int type)
         {
             Scene scene = (Scene)Engine.currentScene;
-            scene.triggers.Remove(new PositionTrigger(position, size, function, type));
+            scene.triggers.Remove(scene.triggers.Find(t => t.function == function && t.position == position && t.size == size && t.type == type));
         }
 
         // ### SCENE - MENU AND UI STUFF ###

@@ -3,10 +3,6 @@ using IrrlichtLime;
 using IrrlichtLime.Core;
 using IrrlichtLime.Video;
 using IrrlichtLime.Scene;
-using IrrlichtLime.GUI;
-using IrrlichtLime.IO;
-using IrrlichtLime.RayTrace;
-using IrrlichtLime.Collision;
 using Iso.Common;
 
 namespace Iso.Core

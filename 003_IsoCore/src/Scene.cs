@@ -98,9 +98,9 @@ namespace Iso.Core {
 			this.basePlane.SetMaterialFlag(MaterialFlag.BilinearFilter, false);
 			// PNG is tried before JPG for the ground; with neither, the plane is hidden but still
 			// used for mouse picking.
-			if (File.Exists(Engine.baseData + @"field\" + name + @"\0.png"))
+			if (File.Exists(Engine.baseData + @"field/" + name + @"/0.png"))
 				this.basePlane.SetMaterialTexture(0, Engine.device.VideoDriver.GetTexture(Engine.baseData + @"field/" + name + @"/0.png"));
-			else if (File.Exists(Engine.baseData + @"field\" + name + @"\0.jpg"))
+			else if (File.Exists(Engine.baseData + @"field/" + name + @"/0.jpg"))
 				this.basePlane.SetMaterialTexture(0, Engine.device.VideoDriver.GetTexture(Engine.baseData + @"field/" + name + @"/0.jpg"));
 			else
 				this.basePlane.Visible = false;
@@ -108,9 +108,9 @@ namespace Iso.Core {
 			// nothing else.
 			sel = Engine.device.SceneManager.CreateTriangleSelector(basePlane.Mesh, this.basePlane);
 			// back.png is checked after back.jpg, so when both exist the PNG wins.
-			if (File.Exists(Engine.baseData + @"field\" + name + @"\back.jpg"))
+			if (File.Exists(Engine.baseData + @"field/" + name + @"/back.jpg"))
 				this.back = Engine.device.VideoDriver.GetTexture(Engine.baseData + @"field/" + name + @"/back.jpg");
-			if (File.Exists(Engine.baseData + @"field\" + name + @"\back.png"))
+			if (File.Exists(Engine.baseData + @"field/" + name + @"/back.png"))
 				this.back = Engine.device.VideoDriver.GetTexture(Engine.baseData + @"field/" + name + @"/back.png");
 
 			this.forePlane = Engine.device.SceneManager.AddMeshSceneNode(
@@ -126,7 +126,7 @@ namespace Iso.Core {
 			this.forePlane.SetMaterialFlag(MaterialFlag.Lighting, false);
 			this.forePlane.SetMaterialFlag(MaterialFlag.BilinearFilter, false);
 			this.forePlane.SetMaterialType(MaterialType.TransparentAlphaChannel);
-			if (File.Exists(Engine.baseData + @"field\" + name + @"\1.png"))
+			if (File.Exists(Engine.baseData + @"field/" + name + @"/1.png"))
 				this.forePlane.SetMaterialTexture(0, Engine.device.VideoDriver.GetTexture(Engine.baseData + @"field/" + name + @"/1.png"));
 			else
 				this.forePlane.Visible = false;
@@ -160,6 +160,8 @@ namespace Iso.Core {
 			// KeyEvent, MouseEvent and Update inside it.
 			Engine.lua.NewTable(name);
 			Engine.lua.DoFile(Engine.baseData + @"field/" + name + @"/scripts.lua");
+			if (this.player != null && this.startPos != null)
+				this.player.sprite.sceneNode.Position = this.startPos;
 			
 			Engine.device.OnEvent += new IrrlichtDevice.EventHandler(device_OnEvent);
 		}
@@ -222,7 +224,7 @@ namespace Iso.Core {
 				a.Update();
 			for (int i = 0; i < this.triggers.Count; i++)
 				if (this.triggers[i].Check(this.player.sprite.sceneNode.Position) == 2)
-					this.triggers.RemoveAt(i);
+					this.triggers.RemoveAt(i--);
 			// NPCs get null for the player position when there is no player.
 			foreach (FieldNPC npc in this.npcs.Values)
 				npc.Update(this.player == null ? null : this.player.sprite.sceneNode.Position);
@@ -311,10 +313,10 @@ namespace Iso.Core {
 					// The first point goes in without a newline and later ones start with "\n", so
 					// the file never has a blank line that the loader would split into a missing
 					// z.
-					if (File.ReadAllText(Engine.baseData + @"field\" + this.name + @"\collisions.txt") == "")
-						File.AppendAllText(Engine.baseData + @"field\" + this.name + @"\collisions.txt", (this.player.sprite.sceneNode.Position.X.ToString(System.Globalization.CultureInfo.InvariantCulture) + ";" + this.player.sprite.sceneNode.Position.Z.ToString(System.Globalization.CultureInfo.InvariantCulture)));
+					if (File.ReadAllText(Engine.baseData + @"field/" + this.name + @"/collisions.txt") == "")
+						File.AppendAllText(Engine.baseData + @"field/" + this.name + @"/collisions.txt", (this.player.sprite.sceneNode.Position.X.ToString(System.Globalization.CultureInfo.InvariantCulture) + ";" + this.player.sprite.sceneNode.Position.Z.ToString(System.Globalization.CultureInfo.InvariantCulture)));
 					else
-						File.AppendAllText(Engine.baseData + @"field\" + this.name + @"\collisions.txt", "\n" + (this.player.sprite.sceneNode.Position.X.ToString(System.Globalization.CultureInfo.InvariantCulture) + ";" + this.player.sprite.sceneNode.Position.Z.ToString(System.Globalization.CultureInfo.InvariantCulture)));
+						File.AppendAllText(Engine.baseData + @"field/" + this.name + @"/collisions.txt", "\n" + (this.player.sprite.sceneNode.Position.X.ToString(System.Globalization.CultureInfo.InvariantCulture) + ";" + this.player.sprite.sceneNode.Position.Z.ToString(System.Globalization.CultureInfo.InvariantCulture)));
 
 					Keyboard.Reset();
 				}
@@ -330,10 +332,10 @@ namespace Iso.Core {
 					
 					// Uses the same newline rule as collisions.txt so Load can parse this file
 					// too.
-					if (File.ReadAllText(Engine.baseData + @"field\" + this.name + @"\collisionsInverse.txt") == "")
-						File.AppendAllText(Engine.baseData + @"field\" + this.name + @"\collisionsInverse.txt", (this.player.sprite.sceneNode.Position.X.ToString(System.Globalization.CultureInfo.InvariantCulture) + ";" + this.player.sprite.sceneNode.Position.Z.ToString(System.Globalization.CultureInfo.InvariantCulture)));
+					if (File.ReadAllText(Engine.baseData + @"field/" + this.name + @"/collisionsInverse.txt") == "")
+						File.AppendAllText(Engine.baseData + @"field/" + this.name + @"/collisionsInverse.txt", (this.player.sprite.sceneNode.Position.X.ToString(System.Globalization.CultureInfo.InvariantCulture) + ";" + this.player.sprite.sceneNode.Position.Z.ToString(System.Globalization.CultureInfo.InvariantCulture)));
 					else
-						File.AppendAllText(Engine.baseData + @"field\" + this.name + @"\collisionsInverse.txt", "\n" + (this.player.sprite.sceneNode.Position.X.ToString(System.Globalization.CultureInfo.InvariantCulture) + ";" + this.player.sprite.sceneNode.Position.Z.ToString(System.Globalization.CultureInfo.InvariantCulture)));
+						File.AppendAllText(Engine.baseData + @"field/" + this.name + @"/collisionsInverse.txt", "\n" + (this.player.sprite.sceneNode.Position.X.ToString(System.Globalization.CultureInfo.InvariantCulture) + ";" + this.player.sprite.sceneNode.Position.Z.ToString(System.Globalization.CultureInfo.InvariantCulture)));
 
 					Keyboard.Reset();
 				}
@@ -390,23 +392,23 @@ namespace Iso.Core {
 		
 		/// <summary>
 		/// Plugins are drawn at five fixed points: before the background image, before the 3D
-		/// scene, before the foreground image, before the interface, and after the fader.
+		/// scene, before the foreground image, after the interface, and after the fader.
 		/// </summary>
 		public virtual void Draw() {
 			Engine.device.VideoDriver.BeginScene();
 			foreach (ICustomPlugin p in this.plugins.Values) {
-				if (p.GetDrawOrder() == PluginDrawOrder.BeforeBackground)
+				if (p.GetDrawOrder() == PluginDrawOrder.First)
 					p.OnDraw();
 			}
 			if (this.back != null)
 				Engine.device.VideoDriver.Draw2DImage(this.back, new Vector2Di(0, 0));
 			foreach (ICustomPlugin p in this.plugins.Values) {
-				if (p.GetDrawOrder() == PluginDrawOrder.BeforeScene)
+				if (p.GetDrawOrder() == PluginDrawOrder.AfterBackground)
 					p.OnDraw();
 			}
 			Engine.device.SceneManager.DrawAll();
 			foreach (ICustomPlugin p in this.plugins.Values) {
-				if (p.GetDrawOrder() == PluginDrawOrder.BeforeForeground)
+				if (p.GetDrawOrder() == PluginDrawOrder.AfterObjects)
 					p.OnDraw();
 			}
 			if (this.foreground != null)
@@ -424,14 +426,14 @@ namespace Iso.Core {
 			if (this.pointer != null)
 				this.pointer.Draw();
 			foreach (ICustomPlugin p in this.plugins.Values) {
-				if (p.GetDrawOrder() == PluginDrawOrder.BeforeInterface)
+				if (p.GetDrawOrder() == PluginDrawOrder.AfterUI)
 					p.OnDraw();
 			}
 			// The fader is drawn over the whole viewport after the interface, so an opaque
-			// faderColor hides everything but AfterInterface plugins; alpha 0 shows all.
+			// faderColor hides everything but AfterFader plugins; alpha 0 shows all.
 			Engine.device.VideoDriver.Draw2DRectangle(Engine.device.VideoDriver.ViewPort, this.faderColor);
 			foreach (ICustomPlugin p in this.plugins.Values) {
-				if (p.GetDrawOrder() == PluginDrawOrder.AfterInterface)
+				if (p.GetDrawOrder() == PluginDrawOrder.AfterFader)
 					p.OnDraw();
 			}
 			Engine.device.VideoDriver.EndScene();

@@ -43,10 +43,10 @@ namespace MYSPlugin
             // Finds the first free key from OT0 to OT1023. When all 1024 are taken, no text is
             // added.
             for (int i = 0; i < 1024; ++i)
-                if (!((FieldScene)Engine.currentScene).plugins.ContainsKey("OT" + i))
+                if (!((Scene)Engine.currentScene).plugins.ContainsKey("OT" + i))
                 {
-                    ((FieldScene)Engine.currentScene).plugins.Add("OT" + i, new OverText("OT" + i, value, position));
-                    ((FieldScene)Engine.currentScene).plugins["OT" + i].Load();
+                    ((Scene)Engine.currentScene).plugins.Add("OT" + i, new OverText("OT" + i, value, position));
+                    ((Scene)Engine.currentScene).plugins["OT" + i].Load();
                     break;
                 }
         }
@@ -56,7 +56,7 @@ namespace MYSPlugin
         /// </summary>
         public static void AddDialogManager()
         {
-            ((FieldScene)Engine.currentScene).plugins.Add("dialogManager", new DialogManager());
+            ((Scene)Engine.currentScene).plugins.Add("dialogManager", new DialogManager());
         }
 
         /// <summary>
@@ -65,7 +65,7 @@ namespace MYSPlugin
         /// </summary>
         public static void Say(string title, string icon, string text, string onClose)
         {
-            ((DialogManager)((FieldScene)Engine.currentScene).plugins["dialogManager"]).Add(title, Engine.device.VideoDriver.GetTexture("data/ui/textIcons/" + icon + ".png"), text, onClose);
+            ((DialogManager)((Scene)Engine.currentScene).plugins["dialogManager"]).Add(title, Engine.device.VideoDriver.GetTexture("data/ui/textIcons/" + icon + ".png"), text, onClose);
         }
 
         public static void TimedSay(string title, string icon, string text, uint timecode, string onClose)
@@ -74,13 +74,13 @@ namespace MYSPlugin
             // exist by then.
             Engine.timeline.operations.Add(new TimedOperation(timecode, (object s, TimedEventArgs args) =>
             {
-                ((DialogManager)((FieldScene)Engine.currentScene).plugins["dialogManager"]).Add(title, Engine.device.VideoDriver.GetTexture("data/ui/textIcons/" + icon + ".png"), text, onClose);
+                ((DialogManager)((Scene)Engine.currentScene).plugins["dialogManager"]).Add(title, Engine.device.VideoDriver.GetTexture("data/ui/textIcons/" + icon + ".png"), text, onClose);
             }));
         }
 
         public static void SetObjectTextureMatrix(string name, float rotation, float rpX, float rpY, float tX, float tY, float sX, float sY)
         {
-            ((FieldScene)Engine.currentScene).objects[name].sceneNode.GetMaterial(0).SetTextureMatrix(0, Matrix.Identity.BuildTextureTransform(rotation, new Vector2Df(rpX, rpY), new Vector2Df(tX, tY), new Vector2Df(sX, sY)));
+            ((Scene)Engine.currentScene).objects[name].sceneNode.GetMaterial(0).SetTextureMatrix(0, Matrix.Identity.BuildTextureTransform(rotation, new Vector2Df(rpX, rpY), new Vector2Df(tX, tY), new Vector2Df(sX, sY)));
         }
 
         /// <summary>
@@ -116,7 +116,7 @@ namespace MYSPlugin
             Triangle3Df tri;
             SceneNode node;
             // Hits the scene's own selector, not the one in GridDraw.
-            Engine.device.SceneManager.SceneCollisionManager.GetCollisionPoint(Engine.device.SceneManager.SceneCollisionManager.GetRayFromScreenCoordinates(LuaHook.GetMousePos()), ((FieldScene)Engine.currentScene).sel, out mousePos3D, out tri, out node);
+            Engine.device.SceneManager.SceneCollisionManager.GetCollisionPoint(Engine.device.SceneManager.SceneCollisionManager.GetRayFromScreenCoordinates(LuaHook.GetMousePos()), ((Scene)Engine.currentScene).sel, out mousePos3D, out tri, out node);
 
             return mousePos3D;
         }
@@ -131,7 +131,7 @@ namespace MYSPlugin
         /// </summary>
         public static void PlayVideo(string filename, string onEnd)
         {
-            Engine.LoadScene(new VideoPlayer("data\\fmv\\" + filename, onEnd));
+            Engine.LoadScene(new VideoPlayer("data/fmv/" + filename, onEnd));
         }
     }
 }

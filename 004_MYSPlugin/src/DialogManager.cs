@@ -67,7 +67,7 @@ namespace MYSPlugin
 
         public PluginDrawOrder GetDrawOrder()
         {
-            return PluginDrawOrder.DirectX9;
+            return PluginDrawOrder.AfterUI;
         }
     }
 }

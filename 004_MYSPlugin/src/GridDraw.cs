@@ -36,9 +36,9 @@ namespace MYSPlugin
 
             gridMaterialType = gpu.AddHighLevelShaderMaterialFromFiles("data/shaders/grid.hlsl", "vertexMain", VertexShaderType.VS_2_0, "data/shaders/grid.hlsl", "pixelMain", PixelShaderType.PS_2_0, MaterialType.TransparentAlphaChannel);
 
-            // Assumes the current scene is a FieldScene. With planeSize 1000 and size 50, the mesh
+            // Assumes the current scene is a field Scene. With planeSize 1000 and size 50, the mesh
             // gets 20 by 20 tiles, and the texture repeats 20 times.
-            float planeSize = ((FieldScene)Engine.currentScene).basePlane.Scale.X * 100;
+            float planeSize = ((Scene)Engine.currentScene).basePlane.Scale.X * 100;
 
             Mesh mesh = Engine.device.SceneManager.AddHillPlaneMesh("battleGrid", new Dimension2Df(size, size), new Dimension2Di((int)(planeSize / size), (int)(planeSize / size)), Material.Identity, 0, new Dimension2Df(0, 0), new Dimension2Df(planeSize / size, planeSize / size));
             node = Engine.device.SceneManager.AddMeshSceneNode(mesh);
@@ -92,7 +92,7 @@ namespace MYSPlugin
 
         public PluginDrawOrder GetDrawOrder()
         {
-            return PluginDrawOrder.ShadowMap;
+            return PluginDrawOrder.Off;
         }
     }
 }

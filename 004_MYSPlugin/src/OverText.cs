@@ -81,7 +81,7 @@ namespace MYSPlugin
             sceneNode.SetMaterialType(MaterialType.TransparentAlphaChannelRef);
             sceneNode.SetMaterialFlag(MaterialFlag.BackFaceCulling, false);
             // Uses the scene's sprite rotation so the text faces the camera like the sprites do.
-            sceneNode.Rotation = new Vector3Df(0, ((FieldScene)Engine.currentScene).spriteRotation, 0);
+            sceneNode.Rotation = new Vector3Df(0, ((Scene)Engine.currentScene).spriteRotation, 0);
 
             Engine.timeline.operations.Add(new LerpOperation(Engine.currentTime, Engine.currentTime + duration, (object s, LerpEventArgs args) =>
             {
@@ -95,7 +95,7 @@ namespace MYSPlugin
             Engine.timeline.operations.Add(new TimedOperation(Engine.currentTime+duration+10, (object s, TimedEventArgs args) =>
             {
                 Unload();
-                ((FieldScene)Engine.currentScene).plugins.Remove(name);
+                ((Scene)Engine.currentScene).plugins.Remove(name);
             }));
         }
 
@@ -115,7 +115,7 @@ namespace MYSPlugin
 
         public PluginDrawOrder GetDrawOrder()
         {
-            return PluginDrawOrder.ShadowMap;
+            return PluginDrawOrder.Off;
         }
     }
 }
