@@ -42,7 +42,7 @@ namespace IsoTests
                     {
                         var nearest = Array.Find(voxels[x][y], c => c.Alpha != 0);
                         var pixel = IsoGame.Pixel(x, y);
-                        Assert.Equal(nearest == null ? 0u : nearest.ARGB, nearest == null ? (uint)pixel.A : (uint)pixel.ToArgb());
+                        Assert.Equal(nearest == null ? System.Drawing.Color.Black.ToArgb() : (int)nearest.ARGB, pixel.ToArgb());
                     }
             }
         }
