@@ -27,8 +27,6 @@ namespace AForge.Video.FFMPEG
         public void Open(string file)
         {
             Close();
-            // The game names its files with either slash, as Windows allows.
-            file = file.Replace('\\', Path.DirectorySeparatorChar);
             if (!File.Exists(file))
                 throw new FileNotFoundException("Video file not found.", file);
 
