@@ -127,7 +127,7 @@ namespace MYSPlugin
         }
 
         /// <summary>
-        /// Replaces the current scene with the video; the path is relative to data\fmv.
+        /// Replaces the current scene with the video; the path is relative to data/fmv.
         /// </summary>
         public static void PlayVideo(string filename, string onEnd)
         {

@@ -259,7 +259,13 @@ namespace IrrlichtLime.Video
                 source.X += texture.Bitmap.Width;
             if (source.Y < 0)
                 source.Y += texture.Bitmap.Height;
-            graphics.DrawImage(texture.Bitmap, new[] { new Point(dest.Left, dest.Top), new Point(dest.Right, dest.Top), new Point(dest.Left, dest.Bottom) }, source, GraphicsUnit.Pixel);
+            // libgdiplus draws the whole image when given a source rectangle, so the source is cut
+            // out first.
+            source.Intersect(new Rectangle(0, 0, texture.Bitmap.Width, texture.Bitmap.Height));
+            if (source.Width <= 0 || source.Height <= 0)
+                return;
+            using (Bitmap part = texture.Bitmap.Clone(source, PixelFormat.Format32bppArgb))
+                graphics.DrawImage(part, new[] { new Point(dest.Left, dest.Top), new Point(dest.Right, dest.Top), new Point(dest.Left, dest.Bottom) });
         }
 
         /// <summary>
