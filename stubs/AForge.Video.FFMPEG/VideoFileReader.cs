@@ -14,7 +14,7 @@ namespace AForge.Video.FFMPEG
     /// <summary>
     /// Reads the frames of a video file one after another.
     /// </summary>
-    public class VideoFileReader : IDisposable
+    public class VideoFileReader
     {
         int width;
         int height;
@@ -88,11 +88,6 @@ namespace AForge.Video.FFMPEG
                 ffmpeg = null;
                 frames = null;
             }
-        }
-
-        public void Dispose()
-        {
-            Close();
         }
 
         // Mono splits the argument line as a shell would: inside double quotes a backslash escapes
