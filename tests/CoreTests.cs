@@ -493,7 +493,7 @@ function u.F2() RemoveSprite('s') end");
                 Assert.True(Pixel(5, 5).B > 200 && Pixel(30, 30).G > 200);
                 Window.Press(Keys.F1);
                 game.Run(50);
-                Assert.Equal(new[] { 100.0, 800, 1 }, new[] { G("x"), G("w"), G("end") });
+                Assert.Equal(new[] { 100.0, 1024, 1 }, new[] { G("x"), G("w"), G("end") });
                 Assert.All(Pixels(100, 0, 264, 64), p => Assert.Equal(0, p & 0xFFFFFF));
 
                 // One-shot stays on its last cell (grey 40); the pointer loops cells 0-1.

@@ -98,11 +98,11 @@ namespace IsoTests
                 Func<Vector3Df, Vector2Df> toScreen = common ? (Func<Vector3Df, Vector2Df>)Iso.Common.Utility.PointToScreen : Iso.Utility.PointToScreen;
                 Func<Vector3Df, Vector2Di> toScreenI = common ? (Func<Vector3Df, Vector2Di>)Iso.Common.Utility.PointToScreenI : Iso.Utility.PointToScreenI;
 
-                Assert.Equal(new Vector2Di(200, 450), percent(25, 75));
+                Assert.Equal(new Vector2Di(256, 576), percent(25, 75));
                 Vector2Df point = toScreen(new Vector3Df(12, 5, 0));
-                Assert.Equal(435.94f, point.X, 1);
-                Assert.Equal(289.41f, point.Y, 1);
-                Assert.Equal(new Vector2Di(435, 289), toScreenI(new Vector3Df(12, 5, 0)));
+                Assert.Equal(557.99f, point.X, 1);
+                Assert.Equal(370.44f, point.Y, 1);
+                Assert.Equal(new Vector2Di(557, 370), toScreenI(new Vector3Df(12, 5, 0)));
             }
         }
 

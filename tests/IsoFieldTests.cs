@@ -283,7 +283,7 @@ namespace IsoTests
             using (var game = new IsoGame())
             {
                 Play.Start(game, Hero + "CamIso(true, 0, 100, 75)");
-                Window.MouseMove(600, 150);
+                Window.MouseMove(768, 192);
                 Play.Hold(game, Keys.F12);
 
                 Match m = Regex.Match(Window.Caption, @"^FPS: \d+ SELECT: \((.+), (.+), (.+)\) POS: \(0, 0, 0\)$");

@@ -151,7 +151,7 @@ namespace IsoTests
                 Assert.Equal(316, Play.N("x"));
                 Assert.Equal(new[] { 2, 3 }, new[] { Grey(508, 108), Grey(604, 304) });
                 Play.Run("SetGlobalVariable('shot', Capture())");
-                Assert.Equal(IsoGame.Pixel(508, 108).ToArgb(), Pixels((Texture)Engine.globalVariables["shot"])[108 * 800 + 508]);
+                Assert.Equal(IsoGame.Pixel(508, 108).ToArgb(), Pixels((Texture)Engine.globalVariables["shot"])[108 * 1024 + 508]);
 
                 Play.Picture(game, "data/ui/bg.jpg", System.Drawing.Color.Lime, 64);
                 Play.Run("RemoveText('t') RemoveRect('frame') RemoveSprite('s') ClearTextures() SetBackground('bg')");
