@@ -259,6 +259,22 @@ function b.F2() LoadScene('" + typeof(CoreTestScene).AssemblyQualifiedName + "')
         }
 
         [Fact]
+        public void PlayerWalksItsSpeedPerSecondOfFrameTime()
+        {
+            using (var game = new CoreGame())
+            {
+                game.Write("data/field/w/collisions.txt", "-500;-500\n500;-500\n500;500\n-500;500");
+                game.Write("data/field/w/collisionsInverse.txt", "");
+                game.Script("w", "AddPlayer('hero', 8, 8, Vector3(0,0,0), 20, Vector3(0,0,0), 0) PlayerControl(true)");
+                var node = game.Start("w").player.sprite.sceneNode;
+                uint start = Engine.device.Timer.Time;
+                Window.Key(Keys.Right, true);
+                game.Run(500);
+                Assert.InRange(node.Position.X / (20f * (Engine.device.Timer.Time - start) / 1000f), 0.98f, 1.02f);
+            }
+        }
+
+        [Fact]
         public void PlayerWalksInsideCollisionsAndCameraFollowsInLimits()
         {
             using (var game = new CoreGame())

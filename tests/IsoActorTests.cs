@@ -43,6 +43,19 @@ namespace IsoTests
             }
         }
 
+        [Fact]
+        public void PlayerWalksItsSpeedPerSecondOfFrameTime()
+        {
+            using (var game = new IsoGame())
+            {
+                var node = Play.Start(game, string.Format(Walker, 0, 20, 2), "-500;-500\n500;-500\n500;500\n-500;500").player.sprite.sceneNode;
+                uint start = Iso.Engine.device.Timer.Time;
+                Window.Key(Keys.Right, true);
+                game.Run(500);
+                Assert.InRange(node.Position.X / (20f * (Iso.Engine.device.Timer.Time - start) / 1000f), 0.98f, 1.02f);
+            }
+        }
+
         [Theory]
         [InlineData(Keys.Right, Keys.None, 1)]
         [InlineData(Keys.Right, Keys.Up, 1)]

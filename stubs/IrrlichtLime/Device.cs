@@ -77,13 +77,14 @@ namespace IrrlichtLime
     }
 
     /// <summary>
-    /// Milliseconds since the device started.
+    /// Milliseconds since the device started. RealTime is the live clock; Time is the frame's
+    /// time, which each IrrlichtDevice.Run sets from the clock and which holds still until the next.
     /// </summary>
     public class Timer
     {
         Stopwatch clock = Stopwatch.StartNew();
 
-        public uint Time { get { return (uint)clock.ElapsedMilliseconds; } }
+        public uint Time { get; internal set; }
         public uint RealTime { get { return (uint)clock.ElapsedMilliseconds; } }
     }
 
@@ -162,10 +163,12 @@ namespace IrrlichtLime
         internal Size ClientSize { get { return window.ClientSize; } }
 
         /// <summary>
-        /// Handles the window's pending messages; false once the window is closed.
+        /// Starts the next frame: sets Timer.Time and handles the window's pending messages; false
+        /// once the window is closed.
         /// </summary>
         public bool Run()
         {
+            Timer.Time = Timer.RealTime;
             Application.DoEvents();
             return !closed;
         }
