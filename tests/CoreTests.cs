@@ -460,7 +460,8 @@ function t.F2() MovePlayer(Vector3(0,0,0)) RemoveTrigger('every', Vector3(0,0,0)
 local o = StringArray(3) o[0] = 'One' o[1] = 'Two' o[2] = 'Three'
 AddMenu('list', 'pick', 'Arial', 14, Color(255,0,0,255), Color(0,0,255,255), 10, 10, 100, 20, 5, o)
 function pick() SetGlobalVariable('picked', GetMenu('list').selectedIndex) end
-function m.F1() RemoveMenu('list') end");
+function m.F1() RemoveMenu('list') end
+function m.F2() GetMenu('list'):Delete() GetMenu('list'):Load() end");
 
                 var s = game.Start("m");
                 Assert.Contains(DColor.Red.ToArgb(), Pixels(10, 10, 110, 30));
@@ -471,6 +472,9 @@ function m.F1() RemoveMenu('list') end");
                 Window.MouseMove(50, 15);
                 Window.Click(50, 15);
                 Assert.Equal(0, G("picked"));
+                Window.Press(Keys.F2);
+                Window.MouseMove(50, 40);
+                Assert.Equal(1, s.menus["list"].selectedIndex);
                 Window.Press(Keys.F1);
                 Window.Press(Keys.Down);
                 Window.Press(Keys.Return);
@@ -634,7 +638,7 @@ Call('later')
 function u.F1()
     local o, r = StringArray(8), Rect(0,0,10,10)
     o[0] = BaseData() .. GetGlobalVariable('g') .. ReadFile('in.txt')[1]
-    o[1] = tostring(Clamp(15, 0, 10)) .. tostring(Clamp(-5, 0, 10))
+    o[1] = tostring(Clamp(15, 0, 10)) .. tostring(Clamp(-5, 0, 10)) .. ' ' .. tostring(Lerp(2, 4, 0.25))
     o[2] = Lerp(Vector3(0,0,0), Vector3(10,20,30), 0.5):ToString()
     o[3] = Lerp(Color(0,0,0,0), Color(200,100,50,255), 0.5):ToString()
     o[4] = tostring(PointInside(r, Vector2i(5,5))) .. tostring(PointInside(r, Vector2i(11,5)))
@@ -650,7 +654,7 @@ end");
                 Window.Key(Keys.Space, true);
                 Window.Press(Keys.F1);
                 string[] lines = game.Read("out.txt").Split('\n');
-                Assert.Equal("data/vsecond 100 (5, 10, 15) ARGB 7F643219 truefalse (1.5, 2)(7, 9) truefalse falseLeftDown", string.Join(" ", lines, 0, 8));
+                Assert.Equal("data/vsecond 100 2.5 (5, 10, 15) ARGB 7F643219 truefalse (1.5, 2)(7, 9) truefalse falseLeftDown", string.Join(" ", lines, 0, 8));
                 Assert.Equal("title", Window.Caption);
                 Assert.Equal(1, G("later"));
             }
@@ -691,8 +695,6 @@ function g.F2() SetGlobalVariable('got', tostring(GetCustomPlugin('p2'):GetDrawO
         {
             using (var game = new CoreGame())
             {
-                game.Write("data/field/d/collisions.txt", "");
-                game.Write("data/field/d/collisionsInverse.txt", "");
                 game.Script("d", @"
 AddPlayer('hero', 2, 4, Vector3(1.5,0,2), 1, Vector3(0,0,0), 0)
 CamPos(0,50,-50, 0,0,0)
@@ -718,6 +720,23 @@ AddObject('b', 'box', 2, 2, Vector3(0,0,0))");
                 game.Frame();
                 Assert.Equal(new Vector3Df(-1, -1, -1), s.objects["b"].sceneNode.Position);
                 Assert.Equal("SPRITE MOVE: a POS: (1, 1, 1)", Window.Caption);
+            }
+        }
+
+        [Fact]
+        public void TriggersAndDebugModesRunWithoutAPlayer()
+        {
+            using (var game = new CoreGame())
+            {
+                game.Script("e", "CamPos(0,50,-50, 0,0,0)\nAddTrigger('enter', Vector3(0,0,0), 4, 0)\nAddObject('a', 'box', 2, 2, Vector3(0,0,0))");
+                game.Start("e");
+                Window.MouseMove(400, 300);
+                game.Hit(Keys.F12);
+                Assert.Matches(@"^FPS: \d+ SELECT: \(.+\)$", Window.Caption);
+                game.Hit(Keys.F11);
+                game.Hit(Keys.Home);
+                game.Frame();
+                Assert.Equal("SPRITE MOVE: a POS: (1, 0, 0)", Window.Caption);
             }
         }
     }

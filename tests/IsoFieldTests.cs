@@ -249,6 +249,7 @@ namespace IsoTests
                     SetTitle('utilities')
                     SetGlobalVariable('v', Lerp(Vector3(0, 0, 0), Vector3(10, 20, 30), 0.5))
                     SetGlobalVariable('c', Lerp(Color(0, 0, 0, 0), Color(200, 100, 50, 250), 0.5))
+                    SetGlobalVariable('n', Lerp(2, 4, 0.25))
                     SetGlobalVariable('v2', Vector2(1.5, 2))
                     SetGlobalVariable('left', MouseEvent('leftdown'))
                     function demo.Other() count('called') end
@@ -264,6 +265,7 @@ namespace IsoTests
                 Assert.Equal(7, Play.N("copy"));
                 Assert.Equal(new Vector3Df(5, 10, 15), Iso.Engine.globalVariables["v"]);
                 Assert.Equal(new Color(100, 50, 25, 125), Iso.Engine.globalVariables["c"]);
+                Assert.Equal(2.5, Play.N("n"));
                 Assert.Equal(new Vector2Df(1.5f, 2), Iso.Engine.globalVariables["v2"]);
                 Assert.Equal(MouseEventType.LeftDown, Iso.Engine.globalVariables["left"]);
                 Assert.Equal(1, Play.N("called"));
@@ -300,7 +302,7 @@ namespace IsoTests
         {
             using (var game = new IsoGame())
             {
-                var scene = Play.Start(game, "AddPlayer('hero', 8, 8, Vector3(1.5, 0, -2), 20, Vector3(0, 0, 0), 0)", "", "");
+                var scene = Play.Start(game, "AddPlayer('hero', 8, 8, Vector3(1.5, 0, -2), 20, Vector3(0, 0, 0), 0)");
                 Play.Hold(game, Keys.F9);
                 Play.Hold(game, Keys.F12);
                 Play.Hold(game, Keys.F9);
@@ -325,8 +327,9 @@ namespace IsoTests
         {
             using (var game = new IsoGame())
             {
-                var scene = Play.Start(game, Hero + "AddObject('a', 'hero', 8, 8, Vector3(0, 0, 0))\nAddObject('b', 'hero', 8, 8, Vector3(5, 0, 5))");
+                var scene = Play.Start(game, "AddObject('a', 'hero', 8, 8, Vector3(0, 0, 0))\nAddObject('b', 'hero', 8, 8, Vector3(5, 0, 5))");
                 Play.Hold(game, Keys.F12);
+                Assert.Matches(@"^FPS: \d+( SELECT: \(.+\))?$", Window.Caption);
                 Play.Hold(game, Keys.F11);
                 Assert.Equal("SPRITE MOVE: a POS: (0, 0, 0)", Window.Caption);
                 foreach (Keys key in new[] { Keys.PageDown, Keys.End, Keys.Delete, Keys.Tab, Keys.PageUp, Keys.PageUp, Keys.Home, Keys.Insert, Keys.Q })

@@ -117,11 +117,14 @@ namespace IsoTests
                 Assert.Equal(1, menu.selectedIndex);
                 Window.Click(50, 40);
                 Assert.Equal(new double[] { 1, 1 }, new[] { Play.N("picks"), Play.N("picked") });
+                Play.Run("GetMenu('main'):Delete() GetMenu('main'):Load()");
+                Window.Click(50, 40);
+                Assert.Equal(2, Play.N("picks"));
 
                 Play.Run("RemoveMenu('main')");
                 Window.Press(Keys.Return);
                 Window.Click(50, 40);
-                Assert.Equal(1, Play.N("picks"));
+                Assert.Equal(2, Play.N("picks"));
             }
         }
 

@@ -231,7 +231,7 @@ namespace Iso.Common
             Engine.device.VideoDriver.Draw2DImage(Engine.device.VideoDriver.GetTexture(Engine.baseData + "ui/ninepatch2.png"), new Recti(rect.UpperLeftCorner.X + 32, rect.LowerRightCorner.Y - 32, rect.LowerRightCorner.X - 32, rect.LowerRightCorner.Y), new Recti(0, 0, rect.Width - 64, -32));
 
             // center
-            Engine.device.VideoDriver.Draw2DImage(Engine.device.VideoDriver.GetTexture(Engine.baseData + "ui/ninepatch3.png"), new Recti(rect.UpperLeftCorner + 32, rect.LowerRightCorner - 32), new Recti(0, 0, rect.Width - 32, rect.Height - 32));
+            Engine.device.VideoDriver.Draw2DImage(Engine.device.VideoDriver.GetTexture(Engine.baseData + "ui/ninepatch3.png"), new Recti(rect.UpperLeftCorner + 32, rect.LowerRightCorner - 32), new Recti(0, 0, rect.Width - 64, rect.Height - 64));
         }
 
         /// <summary>
@@ -282,6 +282,9 @@ namespace Iso.Common
                 tex.Painter.Unlock();
                 // Unlock bitmap, required to prevent memory leaks.
                 bitmap.UnlockBits(LockedBitmapData);
+                gr.Dispose();
+                f.Dispose();
+                bitmap.Dispose();
 
                 return tex;
             }

@@ -102,7 +102,8 @@ namespace Iso
                 }
                 // The scene is unloaded while the device still exists, because scene cleanup
                 // removes driver textures.
-                UnloadScene();
+                if (currentScene != null)
+                    UnloadScene();
                 device.Drop();
                 soundEngine.Dispose();
                 lua.Close();

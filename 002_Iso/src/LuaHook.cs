@@ -135,11 +135,14 @@ namespace Iso
 		public static Object Lerp(Object value1, Object value2, float position)
 		{
 			// The type of value1 picks the overload, and value2 must be the same type or the cast
-			// throws. Any other type returns nil to Lua.
+			// throws. Lua numbers arrive as double and take the float form. Any other type returns
+			// nil to Lua.
 			if (value1 is Int32)
 				return Utility.Lerp((int)value1, (int)value2, position);
 			else if (value1 is float)
 				return Utility.Lerp((float)value1, (float)value2, position);
+			else if (value1 is double)
+				return Utility.Lerp((float)(double)value1, (float)(double)value2, position);
 			else if (value1 is Vector3Df)
 				return Utility.Lerp((Vector3Df)value1, (Vector3Df)value2, position);
 			else if (value1 is Color)
@@ -761,7 +764,10 @@ namespace Iso
 		public static Texture Capture()
 		{
 			// The screenshot is stored under the fixed texture name "capture".
-			return Engine.device.VideoDriver.AddTexture("capture", Engine.device.VideoDriver.CreateScreenShot());
+			Image shot = Engine.device.VideoDriver.CreateScreenShot();
+			Texture capture = Engine.device.VideoDriver.AddTexture("capture", shot);
+			shot.Drop();
+			return capture;
 		}
 
 		public static void AddMousePointer(string name, int width, int height)

@@ -111,8 +111,8 @@ namespace Iso
         }
 
         /// <summary>
-        /// Frees both texture sets and detaches the input handler. The texts and rects lists are
-        /// left as they are.
+        /// Frees both texture sets and the rects and detaches the input handler, so a later Load
+        /// builds the rows afresh from texts.
         /// </summary>
         public void Delete()
         {
@@ -121,6 +121,7 @@ namespace Iso
 
             for (int i = 0; i < texturesOFF.Count; i++) Engine.device.VideoDriver.RemoveTexture(texturesOFF[i]);
             texturesOFF.Clear();
+            rects.Clear();
 
             active = false;
             Engine.device.OnEvent -= device_OnEvent;

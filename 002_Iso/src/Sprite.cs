@@ -63,6 +63,7 @@ namespace Iso
             m.RecalculateBoundingBox();
 
             sceneNode = Engine.device.SceneManager.AddMeshSceneNode(m, null, -1, position);
+            m.Drop();
             sceneNode.SetMaterialTexture(0, Engine.device.VideoDriver.GetTexture("data/spritesheets/"+name+".png"));
             sceneNode.SetMaterialFlag(MaterialFlag.Lighting, false);
             sceneNode.SetMaterialType(MaterialType.TransparentAlphaChannelRef);

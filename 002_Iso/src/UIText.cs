@@ -16,7 +16,8 @@ namespace Iso
         public UIText(string text, Font font, System.Drawing.Color color, Vector2Di position, Dimension2Di size)
         {
             // The texture is exactly size pixels. Text is laid out within that box, aligned left.
-            texture = Utility.RenderText(text, size.Width, size.Height, font, new SolidBrush(color), System.Drawing.StringAlignment.Near);
+            using (SolidBrush brush = new SolidBrush(color))
+                texture = Utility.RenderText(text, size.Width, size.Height, font, brush, System.Drawing.StringAlignment.Near);
             this.position = position;
         }
 

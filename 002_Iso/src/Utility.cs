@@ -168,7 +168,7 @@ namespace Iso
             Engine.device.VideoDriver.Draw2DImage(Engine.device.VideoDriver.GetTexture("data/ui/ninepatch2.png"), new Recti(rect.UpperLeftCorner.X + 32, rect.UpperLeftCorner.Y, rect.LowerRightCorner.X - 32, rect.UpperLeftCorner.Y + 32), new Recti(0, 0, rect.Width - 64, 32));
             Engine.device.VideoDriver.Draw2DImage(Engine.device.VideoDriver.GetTexture("data/ui/ninepatch2.png"), new Recti(rect.UpperLeftCorner.X + 32, rect.LowerRightCorner.Y - 32, rect.LowerRightCorner.X - 32, rect.LowerRightCorner.Y), new Recti(0, 0, rect.Width - 64, -32));
 
-            Engine.device.VideoDriver.Draw2DImage(Engine.device.VideoDriver.GetTexture("data/ui/ninepatch3.png"), new Recti(rect.UpperLeftCorner + 32, rect.LowerRightCorner - 32), new Recti(0, 0, rect.Width - 32, rect.Height - 32));
+            Engine.device.VideoDriver.Draw2DImage(Engine.device.VideoDriver.GetTexture("data/ui/ninepatch3.png"), new Recti(rect.UpperLeftCorner + 32, rect.LowerRightCorner - 32), new Recti(0, 0, rect.Width - 64, rect.Height - 64));
         }
 
         /// <summary>
@@ -202,6 +202,9 @@ namespace Iso
                 retVal.Painter.Unlock();
 
                 bmp.UnlockBits(bmp_data);
+                bmp_gf.Dispose();
+                format.Dispose();
+                bmp.Dispose();
 
                 return retVal;
             }

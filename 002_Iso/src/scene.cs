@@ -311,6 +311,7 @@ namespace Iso
             Engine.device.OnEvent -= device_OnEvent;
             basePlane.Remove();
             forePlane.Remove();
+            sel.Drop();
             if (player != null)
             {
                 player.Remove();
@@ -342,7 +343,7 @@ namespace Iso
             for (int i = 0;i<triggers.Count;i++)
 			{
                 // A result of 2 means the trigger is removed from the list.
-                if(triggers[i].Check(player.sprite.sceneNode.Position)==2)
+                if(player != null && triggers[i].Check(player.sprite.sceneNode.Position)==2)
                     triggers.RemoveAt(i--);
             }
             foreach (FieldNPC fn in npcs.Values)
@@ -409,20 +410,22 @@ namespace Iso
                 // The cursor ray is tested against the base plane's selector only; SELECT shows
                 // the hit point on that plane.
                 if (Engine.device.SceneManager.SceneCollisionManager.GetCollisionPoint(Engine.device.SceneManager.SceneCollisionManager.GetRayFromScreenCoordinates(Engine.device.CursorControl.Position), sel, out intersection, out tri, out node))
-                    Engine.device.SetWindowCaption("FPS: " + Engine.device.VideoDriver.FPS + " SELECT: " + intersection + " POS: " + player.sprite.sceneNode.Position);
+                    Engine.device.SetWindowCaption("FPS: " + Engine.device.VideoDriver.FPS + " SELECT: " + intersection + (player != null ? " POS: " + player.sprite.sceneNode.Position : ""));
                 else
-                    Engine.device.SetWindowCaption("FPS: " + Engine.device.VideoDriver.FPS + " POS: " + player.sprite.sceneNode.Position);
+                    Engine.device.SetWindowCaption("FPS: " + Engine.device.VideoDriver.FPS + (player != null ? " POS: " + player.sprite.sceneNode.Position : ""));
                 // Normal collisions return in mode 0. The recording modes turn them off so the
                 // player can walk onto the spots being marked.
-                player.colActive = true;
+                if (player != null)
+                    player.colActive = true;
             }
             else if (debugInfo && editMode == 1)
             {
                 Engine.device.SetWindowCaption("COLLISIONS ADD MODE");
-                player.colActive = false;
+                if (player != null)
+                    player.colActive = false;
                 // Each Return adds the player's X/Z as a point. A cube marks it on screen and the
                 // point is appended to collisions.txt in the same "x;z" format Load reads.
-                if (Keyboard.IsKeyDown(KeyCode.Return))
+                if (player != null && Keyboard.IsKeyDown(KeyCode.Return))
                 {
                     Engine.device.SetWindowCaption("COLLISIONS ADD MODE - SELECT: " + player.sprite.sceneNode.Position);
                     collisions.Add(new Vector2Df(player.sprite.sceneNode.Position.X, player.sprite.sceneNode.Position.Z));
@@ -431,7 +434,7 @@ namespace Iso
 
                     // A newline goes in front of each point except the first, so the file never
                     // ends in an empty line that Load would fail to parse.
-                    if (File.ReadAllText("data/field/" + name + "/collisions.txt") == "")
+                    if (!File.Exists("data/field/" + name + "/collisions.txt") || File.ReadAllText("data/field/" + name + "/collisions.txt") == "")
                         File.AppendAllText("data/field/" + name + "/collisions.txt", player.sprite.sceneNode.Position.X.ToString(System.Globalization.CultureInfo.InvariantCulture) + ";" + player.sprite.sceneNode.Position.Z.ToString(System.Globalization.CultureInfo.InvariantCulture));
                     else
                         File.AppendAllText("data/field/" + name + "/collisions.txt", "\n" + player.sprite.sceneNode.Position.X.ToString(System.Globalization.CultureInfo.InvariantCulture) + ";" + player.sprite.sceneNode.Position.Z.ToString(System.Globalization.CultureInfo.InvariantCulture));
@@ -441,8 +444,9 @@ namespace Iso
             else if (debugInfo && editMode == 2)
             {
                 Engine.device.SetWindowCaption("COLLISIONS INVERSE ADD MODE");
-                player.colActive = false;
-                if (Keyboard.IsKeyDown(KeyCode.Return))
+                if (player != null)
+                    player.colActive = false;
+                if (player != null && Keyboard.IsKeyDown(KeyCode.Return))
                 {
                     Engine.device.SetWindowCaption("COLLISIONS INVERSE ADD MODE - SELECT: " + player.sprite.sceneNode.Position);
                     collisionsInverse.Add(new Vector2Df(player.sprite.sceneNode.Position.X, player.sprite.sceneNode.Position.Z));
@@ -450,7 +454,7 @@ namespace Iso
                     node.SetMaterialFlag(MaterialFlag.Lighting, false);
 
                     // Same newline rule as collisions.txt, applied to the inverse file.
-                    if (File.ReadAllText("data/field/" + name + "/collisionsInverse.txt") == "")
+                    if (!File.Exists("data/field/" + name + "/collisionsInverse.txt") || File.ReadAllText("data/field/" + name + "/collisionsInverse.txt") == "")
                         File.AppendAllText("data/field/" + name + "/collisionsInverse.txt", player.sprite.sceneNode.Position.X.ToString(System.Globalization.CultureInfo.InvariantCulture) + ";" + player.sprite.sceneNode.Position.Z.ToString(System.Globalization.CultureInfo.InvariantCulture));
                     else
                         File.AppendAllText("data/field/" + name + "/collisionsInverse.txt", "\n" + player.sprite.sceneNode.Position.X.ToString(System.Globalization.CultureInfo.InvariantCulture) + ";" + player.sprite.sceneNode.Position.Z.ToString(System.Globalization.CultureInfo.InvariantCulture));
@@ -469,7 +473,8 @@ namespace Iso
                     // object; Home/End move it on X, Insert/Delete on Z, Q/Tab on Y, one unit per
                     // press.
                     Engine.device.SetWindowCaption("SPRITE MOVE: " + spritesKeys[currentSprite] + " POS: " + objects[spritesKeys[currentSprite]].sceneNode.Position);
-                    player.colActive = false;
+                    if (player != null)
+                        player.colActive = false;
                     if (Keyboard.IsKeyDown(KeyCode.Prior))
                     {
                         // Clamped, not wrapped: at the last sprite, Page Up stays on it.

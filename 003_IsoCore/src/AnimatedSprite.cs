@@ -59,12 +59,13 @@ namespace Iso.Core
 
             Mesh spriteMesh = Mesh.Create();
             spriteMesh.AddMeshBuffer(buffer);
-            // The mesh now holds the buffer, so this reference is released; the mesh itself is not
-            // dropped here.
+            // The mesh now holds the buffer, so this reference is released; the mesh is dropped in
+            // turn once the scene node holds it.
             buffer.Drop();
             spriteMesh.RecalculateBoundingBox();
 
             sceneNode = Engine.device.SceneManager.AddMeshSceneNode(spriteMesh, null, -1, position);
+            spriteMesh.Drop();
             sceneNode.SetMaterialTexture(0, Engine.device.VideoDriver.GetTexture(Engine.baseData + @"spritesheets/" + name + ".png"));
             sceneNode.SetMaterialFlag(MaterialFlag.Lighting, false);
             // Alpha-tested transparency with no bilinear filtering keeps sprite pixels hard-edged,

@@ -146,6 +146,8 @@ namespace Iso.Core
                 return Utility.Lerp((int)value1, (int)value2, position);
             else if (value1 is float)
                 return Utility.Lerp((float)value1, (float)value2, position);
+            else if (value1 is double)
+                return Utility.Lerp((float)(double)value1, (float)(double)value2, position);
             else if (value1 is Vector3Df)
                 return Utility.Lerp((Vector3Df)value1, (Vector3Df)value2, position);
             else if (value1 is Color)
@@ -791,7 +793,10 @@ namespace Iso.Core
 
         public static Texture Capture()
         {
-            return Engine.device.VideoDriver.AddTexture("capture", Engine.device.VideoDriver.CreateScreenShot());
+            Image shot = Engine.device.VideoDriver.CreateScreenShot();
+            Texture capture = Engine.device.VideoDriver.AddTexture("capture", shot);
+            shot.Drop();
+            return capture;
         }
 
         public static void AddMousePointer(string name, int width, int height)

@@ -148,6 +148,7 @@ namespace Iso.Core
             for (int a = 0; a < texturesOFF.Count; a++)
                 Engine.device.VideoDriver.RemoveTexture(texturesOFF[a]);
             texturesOFF.Clear();
+            rects.Clear();
             active = false;
             // Delegates on the same method and target compare equal, so this removes the handler
             // added in Load.

@@ -62,7 +62,8 @@ namespace Iso.Core
 
                 Engine.soundEngine.Update();
             }
-            Engine.UnloadScene();
+            if (Engine.currentScene != null)
+                Engine.UnloadScene();
             Engine.device.Drop();
             Engine.soundEngine.Dispose();
             Engine.lua.Close();

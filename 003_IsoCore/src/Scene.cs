@@ -201,6 +201,7 @@ namespace Iso.Core {
 			Engine.device.OnEvent -= new IrrlichtDevice.EventHandler(device_OnEvent);
 			this.basePlane.Remove();
 			this.forePlane.Remove();
+			this.sel.Drop();
 			if (this.player != null) {
 				this.player.Remove();
 				this.player = null;
@@ -223,7 +224,7 @@ namespace Iso.Core {
 			foreach (AnimatedSprite a in this.objects.Values)
 				a.Update();
 			for (int i = 0; i < this.triggers.Count; i++)
-				if (this.triggers[i].Check(this.player.sprite.sceneNode.Position) == 2)
+				if (this.player != null && this.triggers[i].Check(this.player.sprite.sceneNode.Position) == 2)
 					this.triggers.RemoveAt(i--);
 			// NPCs get null for the player position when there is no player.
 			foreach (FieldNPC npc in this.npcs.Values)
@@ -291,18 +292,20 @@ namespace Iso.Core {
 					out hitTriangle,
 					out hitObject
 				)) {
-					Engine.device.SetWindowCaption("FPS: " + Engine.device.VideoDriver.FPS + " SELECT: " + intersection.ToString() + " POS: " + this.player.sprite.sceneNode.Position.ToString());
+					Engine.device.SetWindowCaption("FPS: " + Engine.device.VideoDriver.FPS + " SELECT: " + intersection.ToString() + (this.player != null ? " POS: " + this.player.sprite.sceneNode.Position.ToString() : ""));
 				} else {
-					Engine.device.SetWindowCaption("FPS: " + Engine.device.VideoDriver.FPS + " POS: " + this.player.sprite.sceneNode.Position.ToString());
+					Engine.device.SetWindowCaption("FPS: " + Engine.device.VideoDriver.FPS + (this.player != null ? " POS: " + this.player.sprite.sceneNode.Position.ToString() : ""));
 				}
 				// Walk limits stay on while inspecting; the add and move modes turn them off so
 				// the player can walk onto the points being recorded.
-				this.player.colActive = true;
+				if (this.player != null)
+					this.player.colActive = true;
 			}
 			else if (debugInfo && editMode == 1) {
 				Engine.device.SetWindowCaption("COLLISIONS ADD MODE");
-				this.player.colActive = false;
-				if (Keyboard.IsKeyDown(KeyCode.Return)) {
+				if (this.player != null)
+					this.player.colActive = false;
+				if (this.player != null && Keyboard.IsKeyDown(KeyCode.Return)) {
 					Engine.device.SetWindowCaption("COLLISIONS ADD MODE - SELECT: " + this.player.sprite.sceneNode.Position.ToString());
 					this.collisions.Add(new Vector2Df(this.player.sprite.sceneNode.Position.X, this.player.sprite.sceneNode.Position.Z));
 					// The small unlit cube marks the recorded point for this session only; it is
@@ -313,7 +316,7 @@ namespace Iso.Core {
 					// The first point goes in without a newline and later ones start with "\n", so
 					// the file never has a blank line that the loader would split into a missing
 					// z.
-					if (File.ReadAllText(Engine.baseData + @"field/" + this.name + @"/collisions.txt") == "")
+					if (!File.Exists(Engine.baseData + @"field/" + this.name + @"/collisions.txt") || File.ReadAllText(Engine.baseData + @"field/" + this.name + @"/collisions.txt") == "")
 						File.AppendAllText(Engine.baseData + @"field/" + this.name + @"/collisions.txt", (this.player.sprite.sceneNode.Position.X.ToString(System.Globalization.CultureInfo.InvariantCulture) + ";" + this.player.sprite.sceneNode.Position.Z.ToString(System.Globalization.CultureInfo.InvariantCulture)));
 					else
 						File.AppendAllText(Engine.baseData + @"field/" + this.name + @"/collisions.txt", "\n" + (this.player.sprite.sceneNode.Position.X.ToString(System.Globalization.CultureInfo.InvariantCulture) + ";" + this.player.sprite.sceneNode.Position.Z.ToString(System.Globalization.CultureInfo.InvariantCulture)));
@@ -323,8 +326,9 @@ namespace Iso.Core {
 			}
 			else if (debugInfo && editMode == 2) {
 				Engine.device.SetWindowCaption("COLLISIONS INVERSE ADD MODE");
-				this.player.colActive = false;
-				if (Keyboard.IsKeyDown(KeyCode.Return)) {
+				if (this.player != null)
+					this.player.colActive = false;
+				if (this.player != null && Keyboard.IsKeyDown(KeyCode.Return)) {
 					Engine.device.SetWindowCaption("COLLISIONS INVERSE ADD MODE - SELECT: " + this.player.sprite.sceneNode.Position.ToString());
 					this.collisionsInverse.Add(new Vector2Df(this.player.sprite.sceneNode.Position.X, this.player.sprite.sceneNode.Position.Z));
 					SceneNode node = Engine.device.SceneManager.AddCubeSceneNode(0.5f, null, -1, this.player.sprite.sceneNode.Position);
@@ -332,7 +336,7 @@ namespace Iso.Core {
 					
 					// Uses the same newline rule as collisions.txt so Load can parse this file
 					// too.
-					if (File.ReadAllText(Engine.baseData + @"field/" + this.name + @"/collisionsInverse.txt") == "")
+					if (!File.Exists(Engine.baseData + @"field/" + this.name + @"/collisionsInverse.txt") || File.ReadAllText(Engine.baseData + @"field/" + this.name + @"/collisionsInverse.txt") == "")
 						File.AppendAllText(Engine.baseData + @"field/" + this.name + @"/collisionsInverse.txt", (this.player.sprite.sceneNode.Position.X.ToString(System.Globalization.CultureInfo.InvariantCulture) + ";" + this.player.sprite.sceneNode.Position.Z.ToString(System.Globalization.CultureInfo.InvariantCulture)));
 					else
 						File.AppendAllText(Engine.baseData + @"field/" + this.name + @"/collisionsInverse.txt", "\n" + (this.player.sprite.sceneNode.Position.X.ToString(System.Globalization.CultureInfo.InvariantCulture) + ";" + this.player.sprite.sceneNode.Position.Z.ToString(System.Globalization.CultureInfo.InvariantCulture)));
@@ -347,7 +351,8 @@ namespace Iso.Core {
 					// currentSprite indexes spritesKeys, so every key added to objects must also
 					// be added to spritesKeys in the same order, or this lookup fails.
 					Engine.device.SetWindowCaption("SPRITE MOVE: " + this.spritesKeys[this.currentSprite] + " POS: " + this.objects[this.spritesKeys[this.currentSprite]].sceneNode.Position.ToString());
-					this.player.colActive = false;
+					if (this.player != null)
+						this.player.colActive = false;
 					if (Keyboard.IsKeyDown(KeyCode.PageUp)) {
 						// Clamping stops at the first and last key instead of wrapping; with 3
 						// keys, PageUp from index 2 stays at 2.

@@ -46,7 +46,8 @@ namespace Iso.Core
         public UIText(string text, Font font, System.Drawing.Color color, Vector2Di position, Dimension2Di size)
         {
             // The texture has the given size, with the text left-aligned inside it.
-            texture = Utility.RenderText(text, size.Width, size.Height, font, new SolidBrush(color), StringAlignment.Near);
+            using (SolidBrush brush = new SolidBrush(color))
+                texture = Utility.RenderText(text, size.Width, size.Height, font, brush, StringAlignment.Near);
             this.position = position;
         }
 

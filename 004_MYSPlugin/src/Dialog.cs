@@ -44,8 +44,12 @@ namespace MYSPlugin
             // the title.
             textRect = new Recti(position.UpperLeftCorner.X + padding+padding, titleRect.LowerRightCorner.Y + padding, position.LowerRightCorner.X - padding, position.LowerRightCorner.Y - padding);
 
-            textTexture = Utility.RenderText(message, textRect.Width, textRect.Height, new System.Drawing.Font("Helvetica", 15), new System.Drawing.SolidBrush(System.Drawing.Color.Black), System.Drawing.StringAlignment.Near);
-            titleTexture = Utility.RenderText(title, titleRect.Width, titleRect.Height, new System.Drawing.Font("Helvetica", 20, System.Drawing.FontStyle.Bold), new System.Drawing.SolidBrush(System.Drawing.Color.DarkRed), System.Drawing.StringAlignment.Near);
+            using (var font = new System.Drawing.Font("Helvetica", 15))
+            using (var brush = new System.Drawing.SolidBrush(System.Drawing.Color.Black))
+                textTexture = Utility.RenderText(message, textRect.Width, textRect.Height, font, brush, System.Drawing.StringAlignment.Near);
+            using (var font = new System.Drawing.Font("Helvetica", 20, System.Drawing.FontStyle.Bold))
+            using (var brush = new System.Drawing.SolidBrush(System.Drawing.Color.DarkRed))
+                titleTexture = Utility.RenderText(title, titleRect.Width, titleRect.Height, font, brush, System.Drawing.StringAlignment.Near);
         }
 
         public virtual void Draw()

@@ -78,6 +78,8 @@ namespace MYSPlugin
 
         public void Unload()
         {
+            gpu.OnSetConstants -= gpu_OnSetConstants;
+            sel.Drop();
             node.Remove();
         }
         public void OnEvent(Event evnt)

@@ -75,6 +75,7 @@ namespace MYSPlugin
             mesh.RecalculateBoundingBox();
 
             sceneNode = Engine.device.SceneManager.AddMeshSceneNode(mesh,null,-1,position);
+            mesh.Drop();
 
             sceneNode.SetMaterialTexture(0, txt);
             sceneNode.SetMaterialFlag(MaterialFlag.Lighting, false);
@@ -101,6 +102,7 @@ namespace MYSPlugin
 
         public void Unload()
         {
+            Engine.device.VideoDriver.RemoveTexture(sceneNode.GetMaterial(0).GetTexture(0));
             sceneNode.Remove();
         }
         public void OnEvent(Event evnt)

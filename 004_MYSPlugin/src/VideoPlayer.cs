@@ -41,18 +41,22 @@ namespace MYSPlugin
                 Engine.timeline.operations.Add(new Timed.TimedOperation((uint)(Engine.currentTime + i * (1000 / (uint)reader.FrameRate)), (object sender, Timed.TimedEventArgs args) =>
                 {
                     // Each callback draws a whole scene of its own, outside the engine's normal
-                    // draw.
+                    // draw; the frame's bitmap and texture are freed once it is shown.
                     Engine.device.VideoDriver.BeginScene();
-                    Texture frame = Utility.BitmapToTexture(reader.ReadVideoFrame());
+                    System.Drawing.Bitmap bitmap = reader.ReadVideoFrame();
+                    Texture frame = Utility.BitmapToTexture(bitmap);
+                    bitmap.Dispose();
                     Engine.device.VideoDriver.Draw2DImage(frame, Engine.device.VideoDriver.ViewPort, new Recti(0, 0, frame.Size.Width, frame.Size.Height));
                     Engine.device.VideoDriver.EndScene();
+                    Engine.device.VideoDriver.RemoveTexture(frame);
                 }));
             }
 
-            // Fires after the last frame's slot. The onEnd callback runs only if Lua finds the
-            // function.
+            // Fires after the last frame's slot and closes the reader. The onEnd callback runs only
+            // if Lua finds the function.
             Engine.timeline.operations.Add(new Timed.TimedOperation(Engine.currentTime + (uint)reader.FrameCount * (1000/(uint)reader.FrameRate), (object sender, Timed.TimedEventArgs args) =>
             {
+                reader.Close();
                 var end = Engine.lua.GetFunction(onEnd);
                 if (end != null)
                     end.Call();

@@ -64,6 +64,7 @@ namespace IrrlichtLime.Scene
         public static Mesh Create() { return new Mesh(); }
         public void AddMeshBuffer(MeshBuffer buffer) { Buffers.Add(buffer); }
         public void RecalculateBoundingBox() { }
+        public void Drop() { }
     }
 
     public class SceneNode
@@ -125,6 +126,8 @@ namespace IrrlichtLime.Scene
         internal SceneNode Node;
 
         internal TriangleSelector(Mesh mesh, SceneNode node) { this.mesh = mesh; Node = node; }
+
+        public void Drop() { }
 
         internal IEnumerable<Triangle3Df> Triangles()
         {

@@ -68,6 +68,8 @@ namespace IrrlichtLime.Video
         internal Bitmap Bitmap;
 
         internal Image(Bitmap bitmap) { Bitmap = bitmap; }
+
+        public void Drop() { }
     }
 
     public class Texture
@@ -147,6 +149,7 @@ namespace IrrlichtLime.Video
         public static Material Identity { get { return new Material(); } }
 
         public void SetTextureMatrix(int level, Matrix matrix) { TextureMatrices[level] = matrix; }
+        public Texture GetTexture(int level) { return Textures[level]; }
     }
 
     public class VideoDriver
