@@ -171,7 +171,7 @@ namespace IsoTests
                         AddTrigger('demo.' .. t[1], Vector3(0, 0, 0), 4, t[2])
                     end
                     RemoveTrigger('demo.Kept', Vector3(0, 0, 0), 4, 1)
-                    function demo.KeyEvent(k) MovePlayer(Vector3(k == KeyCode('O') and 3 or 0, 0, 0)) end");
+                    function demo.KeyEvent(k) MovePlayer(Vector3(k == KeyCode('KeyO') and 3 or 0, 0, 0)) end");
                 Assert.Equal(new double[] { 1, 1, 1, 1, 1 }, Counts());
                 Assert.Equal(3, scene.triggers.Count);
 

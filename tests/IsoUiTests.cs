@@ -214,7 +214,7 @@ namespace IsoTests
                     MainVolume(0.25)
                     FadeInSound('in', 200)
                     FadeOutSound('out', 200)
-                    function demo.KeyEvent(k) if k == KeyCode('S') then StopSound('music') else StopAllSound() end SetGlobalVariable('out', GetSound('out')) end");
+                    function demo.KeyEvent(k) if k == KeyCode('KeyS') then StopSound('music') else StopAllSound() end SetGlobalVariable('out', GetSound('out')) end");
                 var sounds = Engine.sounds;
                 var music = sounds["music"];
                 Assert.Equal(new[] { 1.5f, -0.5f, 0.8f }, new[] { music.PlaybackSpeed, music.Pan, music.Volume });

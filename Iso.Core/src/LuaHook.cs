@@ -449,7 +449,7 @@ namespace Iso.Core
 
             scene.objects[name].sceneNode.SetMaterialFlag(MaterialFlag.BilinearFilter, filtering);
             scene.objects[name].sceneNode.SetMaterialType(MaterialType.TransparentAlphaChannel);
-            scene.objects[name].sceneNode.SetMaterialFlag(MaterialFlag.ZWriteEnable, true);
+            scene.objects[name].sceneNode.SetMaterialFlag(MaterialFlag.ZWrite, true);
 
             Engine.device.SceneManager.Attributes.SetValue("Allow_ZWrite_On_Transparent", true);
         }

@@ -379,7 +379,7 @@ namespace Iso.Core {
 						this.objects[this.spritesKeys[this.currentSprite]].sceneNode.Position += new Vector3Df(0, 0, -1);
 						Keyboard.Reset();
 					}
-					else if (Keyboard.IsKeyDown(KeyCode.Q)) {
+					else if (Keyboard.IsKeyDown(KeyCode.KeyQ)) {
 						this.objects[this.spritesKeys[this.currentSprite]].sceneNode.Position += new Vector3Df(0, 1, 0);
 						Keyboard.Reset();
 					}

@@ -475,13 +475,13 @@ namespace Iso
                     Engine.device.SetWindowCaption("SPRITE MOVE: " + spritesKeys[currentSprite] + " POS: " + objects[spritesKeys[currentSprite]].sceneNode.Position);
                     if (player != null)
                         player.colActive = false;
-                    if (Keyboard.IsKeyDown(KeyCode.Prior))
+                    if (Keyboard.IsKeyDown(KeyCode.PageUp))
                     {
                         // Clamped, not wrapped: at the last sprite, Page Up stays on it.
                         currentSprite = Utility.Clamp(currentSprite + 1, 0, spritesKeys.Count - 1);
                         Keyboard.Reset();
                     }
-                    else if (Keyboard.IsKeyDown(KeyCode.Next))
+                    else if (Keyboard.IsKeyDown(KeyCode.PageDown))
                     {
                         currentSprite = Utility.Clamp(currentSprite - 1, 0, spritesKeys.Count - 1);
                         Keyboard.Reset();

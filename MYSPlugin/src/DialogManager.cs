@@ -48,7 +48,7 @@ namespace MYSPlugin
         {
             // The pressed flag makes one Enter press close only one dialog, since OnUpdate runs
             // every frame while the key is held.
-            if (Keyboard.IsKeyDown(IrrlichtLime.KeyCode.KEY_RETURN))
+            if (Keyboard.IsKeyDown(IrrlichtLime.KeyCode.Return))
             {
                 if (dialogQueue.Count != 0 && !pressed)
                     dialogQueue.Dequeue().Remove();

@@ -20,14 +20,13 @@ namespace IrrlichtLime
     public enum KeyCode
     {
         LButton = 0x01, RButton = 0x02, Cancel = 0x03, MButton = 0x04, Back = 0x08, Tab = 0x09, Clear = 0x0C,
-        Return = 0x0D, KEY_RETURN = Return, Shift = 0x10, Control = 0x11, Menu = 0x12, Pause = 0x13, Capital = 0x14,
-        Escape = 0x1B, Space = 0x20, Prior = 0x21, PageUp = Prior, Next = 0x22, PageDown = Next, End = 0x23, Home = 0x24,
+        Return = 0x0D, Shift = 0x10, Control = 0x11, Menu = 0x12, Pause = 0x13, Capital = 0x14,
+        Escape = 0x1B, Space = 0x20, PageUp = 0x21, PageDown = 0x22, End = 0x23, Home = 0x24,
         Left = 0x25, Up = 0x26, Right = 0x27, Down = 0x28, Select = 0x29, Print = 0x2A, Snapshot = 0x2C,
         Insert = 0x2D, Delete = 0x2E, Help = 0x2F,
         Key0 = 0x30, Key1, Key2, Key3, Key4, Key5, Key6, Key7, Key8, Key9,
         KeyA = 0x41, KeyB, KeyC, KeyD, KeyE, KeyF, KeyG, KeyH, KeyI, KeyJ, KeyK, KeyL, KeyM,
         KeyN, KeyO, KeyP, KeyQ, KeyR, KeyS, KeyT, KeyU, KeyV, KeyW, KeyX, KeyY, KeyZ,
-        A = KeyA, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
         Numpad0 = 0x60, Numpad1, Numpad2, Numpad3, Numpad4, Numpad5, Numpad6, Numpad7, Numpad8, Numpad9,
         Multiply = 0x6A, Add, Separator, Subtract, Decimal, Divide,
         F1 = 0x70, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,

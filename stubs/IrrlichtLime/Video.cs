@@ -23,7 +23,7 @@ namespace IrrlichtLime.Video
     public enum VertexType { Standard, TTCoords, Tangents }
     public enum IndexType { _16Bit, _32Bit }
     public enum MaterialType { Solid, TransparentAddColor, TransparentAlphaChannel, TransparentAlphaChannelRef, TransparentVertexAlpha }
-    public enum MaterialFlag { Wireframe, PointCloud, GouraudShading, Lighting, ZBuffer, ZWrite, ZWriteEnable = ZWrite, BackFaceCulling, FrontFaceCulling, BilinearFilter, TrilinearFilter }
+    public enum MaterialFlag { Wireframe, PointCloud, GouraudShading, Lighting, ZBuffer, ZWrite, BackFaceCulling, FrontFaceCulling, BilinearFilter, TrilinearFilter }
 
     public class Color
     {
