@@ -181,7 +181,7 @@ namespace Iso.Core
 
                     tempPosX = 0f;
                     tempPosZ = 0f;
-                    tempPosX += (float)(float)Math.Sin(Utility.ToRadians(orientation + 90f)) * Engine.delta * speed;
+                    tempPosX += (float)Math.Sin(Utility.ToRadians(orientation + 90f)) * Engine.delta * speed;
                     tempPosZ += (float)Math.Cos(Utility.ToRadians(orientation + 90f)) * Engine.delta * speed;
                     pos = sprite.sceneNode.Position + new Vector3Df(tempPosX + offset.X, 0f, tempPosZ - offset.Z);
 

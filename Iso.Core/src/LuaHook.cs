@@ -574,7 +574,7 @@ namespace Iso.Core
             if (iso)
                 Engine.camera.SetProjectionMatrix(Matrix.Identity.BuildProjectionMatrixOrthoLH(angle1, angle2, 0.01f, 1000000.0f), true);
             else
-                Engine.camera.SetProjectionMatrix(Matrix.Identity.BuildProjectionMatrixPerspectiveFovLH((float)fov, (float)Engine.device.VideoDriver.ViewPort.Width / (float)Engine.device.VideoDriver.ViewPort.Height, 0.01f, 100000.0f), false);
+                Engine.camera.SetProjectionMatrix(Matrix.Identity.BuildProjectionMatrixPerspectiveFovLH(fov, (float)Engine.device.VideoDriver.ViewPort.Width / (float)Engine.device.VideoDriver.ViewPort.Height, 0.01f, 100000.0f), false);
         }
 
         public static void AnimatePlayer(string animName)

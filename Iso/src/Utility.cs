@@ -82,7 +82,7 @@ namespace Iso
         /// </summary>
         public static Color Lerp(this Color value1, Color value2, float position)
         {
-            return new Color((int)value1.Red.Lerp(value2.Red, position), (int)value1.Green.Lerp(value2.Green, position), (int)value1.Blue.Lerp(value2.Blue, position), (int)value1.Alpha.Lerp(value2.Alpha, position));
+            return new Color(value1.Red.Lerp(value2.Red, position), value1.Green.Lerp(value2.Green, position), value1.Blue.Lerp(value2.Blue, position), value1.Alpha.Lerp(value2.Alpha, position));
         }
 
         public static Colorf Lerp(this Colorf value1, Colorf value2, float position)
@@ -186,7 +186,7 @@ namespace Iso
 
             var format = new System.Drawing.StringFormat();
             format.Alignment = align;
-            bmp_gf.DrawString(text, font, brush, (System.Drawing.RectangleF)(new System.Drawing.Rectangle(new System.Drawing.Point(), bmp.Size)), format);      
+            bmp_gf.DrawString(text, font, brush, new System.Drawing.Rectangle(new System.Drawing.Point(), bmp.Size), format);      
             bmp_gf.Flush();
 
             if (bmp != null)
