@@ -166,24 +166,23 @@ namespace Iso.Core
                             isFinished = false;
                     }
 
-                    // Despite the names, div is the column and mod is the row: with sheetWidth 4,
-                    // frame 6 is column 2, row 1.
-                    float div = i % (uint)sheetWidth;
-                    float mod = i / (uint)sheetWidth;
+                    // Frames run row by row: with sheetWidth 4, frame 6 is column 2, row 1.
+                    float column = i % (uint)sheetWidth;
+                    float row = i / (uint)sheetWidth;
 
                     // The texture matrix scales UVs to one cell and shifts them to the cell's
                     // corner, so the quad shows only that frame of the sheet.
                     sceneNode.GetMaterial(0).SetTextureMatrix(0, Matrix.Identity.BuildTextureTransform(0f, zero,
-                          new Vector2Df(div / sheetWidth, mod / sheetHeight),
+                          new Vector2Df(column / sheetWidth, row / sheetHeight),
                           new Vector2Df(1f / sheetWidth, 1f / sheetHeight)));
                 }
                 else
                 {
-                    float div = lastI % (uint)sheetWidth;
-                    float mod = lastI / (uint)sheetWidth;
+                    float column = lastI % (uint)sheetWidth;
+                    float row = lastI / (uint)sheetWidth;
 
                     sceneNode.GetMaterial(0).SetTextureMatrix(0, Matrix.Identity.BuildTextureTransform(0f, zero,
-                           new Vector2Df(div / sheetWidth, mod / sheetHeight),
+                           new Vector2Df(column / sheetWidth, row / sheetHeight),
                            new Vector2Df(1f / sheetWidth, 1f / sheetHeight)));
                 }
             }
@@ -299,23 +298,23 @@ namespace Iso.Core
                             isFinished = false;
                     }
 
-                    int div = (int)(i % (uint)sheetWidth);
-                    int mod = (int)(i / (uint)sheetWidth);
+                    int column = (int)(i % (uint)sheetWidth);
+                    int row = (int)(i / (uint)sheetWidth);
 
-                    int divw = div * width;
-                    int modh = mod * height;
+                    int x = column * width;
+                    int y = row * height;
 
-                    Engine.device.VideoDriver.Draw2DImage(tex, rect, new Recti(divw, modh, divw + width, modh + height), null, null, true);
+                    Engine.device.VideoDriver.Draw2DImage(tex, rect, new Recti(x, y, x + width, y + height), null, null, true);
                 }
                 else
                 {
-                    int div = (int)(lastI % (uint)sheetWidth);
-                    int mod = (int)(lastI / (uint)sheetWidth);
+                    int column = (int)(lastI % (uint)sheetWidth);
+                    int row = (int)(lastI / (uint)sheetWidth);
 
-                    int divw = div * width;
-                    int modh = mod * height;
+                    int x = column * width;
+                    int y = row * height;
 
-                    Engine.device.VideoDriver.Draw2DImage(tex, rect, new Recti(divw, modh, divw + width, modh + height), null, null, true);
+                    Engine.device.VideoDriver.Draw2DImage(tex, rect, new Recti(x, y, x + width, y + height), null, null, true);
                 }
             }
             else
