@@ -687,11 +687,11 @@ namespace Iso.Core
 
         // ### SCENE - MENU AND UI STUFF ###
 
-        public static void AddMenu(string name, string function, string font, float size, Color color1, Color color2, int x, int y, int xSize, int ySize, int spacing, string[] options)
+        public static void AddMenu(string name, string function, string font, float size, Color selectedColor, Color unselectedColor, int x, int y, int xSize, int ySize, int spacing, string[] options)
         {
             Scene scene = (Scene)Engine.currentScene;
 
-            Menu m = new Menu(new System.Drawing.Font(font, size), new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb((int)color1.ARGB)), new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb((int)color2.ARGB)), new Vector2Di(x, y), xSize, ySize, spacing, options);
+            Menu m = new Menu(new System.Drawing.Font(font, size), new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb((int)selectedColor.ARGB)), new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb((int)unselectedColor.ARGB)), new Vector2Di(x, y), xSize, ySize, spacing, options);
             m.Load();
 
             m.OnSelect += new EventHandler(delegate(object s, EventArgs args) { Engine.lua.GetFunction(function).Call(); });

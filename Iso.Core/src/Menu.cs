@@ -24,8 +24,8 @@ namespace Iso.Core
         public event EventHandler OnSelect;
 
         Font font;
-        Brush color1;
-        Brush color2;
+        Brush selectedBrush;
+        Brush unselectedBrush;
         Vector2Di position;
         int xSize;
         int ySize;
@@ -37,15 +37,15 @@ namespace Iso.Core
         /// <summary>
         /// Nothing is rendered and no input is handled until Load is called.
         /// </summary>
-        public Menu(Font font, Brush color1, Brush color2, Vector2Di position, int xSize, int ySize, int spacing, string[] options)
+        public Menu(Font font, Brush selectedBrush, Brush unselectedBrush, Vector2Di position, int xSize, int ySize, int spacing, string[] options)
         {
             texts = new List<string>(options);
             texturesON = new List<Texture>();
             texturesOFF = new List<Texture>();
             rects = new List<Recti>();
             this.font = font;
-            this.color1 = color1;
-            this.color2 = color2;
+            this.selectedBrush = selectedBrush;
+            this.unselectedBrush = unselectedBrush;
             this.position = position;
             this.xSize = xSize;  
             this.ySize = ySize;
@@ -74,9 +74,8 @@ namespace Iso.Core
                 // Row a starts at position.Y + a*(spacing+ySize) and is ySize tall. For example,
                 // with Y=100, spacing=10 and ySize=40, row 2 spans 200..240.
                 rects.Add(new Recti(position.X, position.Y + spacing * a + ySize * a, position.X + xSize, position.Y + spacing * a + ySize * (a + 1)));
-                // color1 marks the selected row and color2 the others.
-                texturesON.Add(Utility.RenderText(texts[a], rects[a].Width, rects[a].Height, font, color1, StringAlignment.Near));
-                texturesOFF.Add(Utility.RenderText(texts[a], rects[a].Width, rects[a].Height, font, color2, StringAlignment.Near));
+                texturesON.Add(Utility.RenderText(texts[a], rects[a].Width, rects[a].Height, font, selectedBrush, StringAlignment.Near));
+                texturesOFF.Add(Utility.RenderText(texts[a], rects[a].Width, rects[a].Height, font, unselectedBrush, StringAlignment.Near));
             }
             active = true;
             // Each call appends rows and subscribes again, so call Load once per Delete.

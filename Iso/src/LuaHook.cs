@@ -325,13 +325,13 @@ namespace Iso
 				// set before anything is heard. It is unpaused only after being stored under its
 				// name. If that name is already playing, the call does nothing at all, not even a
 				// restart.
-				IrrKlang.ISound soundTmp = Engine.soundEngine.Play2D("data\\sounds\\" + file, playLooped, true);
-				soundTmp.PlaybackSpeed = speed;
-				soundTmp.Volume = volume;
-				soundTmp.Pan = pan;
-				Engine.sounds.Add(name, soundTmp);
+				IrrKlang.ISound sound = Engine.soundEngine.Play2D("data\\sounds\\" + file, playLooped, true);
+				sound.PlaybackSpeed = speed;
+				sound.Volume = volume;
+				sound.Pan = pan;
+				Engine.sounds.Add(name, sound);
 				// Unpausing last means the first audible sample already uses the settings above.
-				soundTmp.Paused = false;
+				sound.Paused = false;
 			}
 		}
 
@@ -674,12 +674,12 @@ namespace Iso
 		}
 
 		public static void AddMenu(string name, string function, string font, float size,
-			Color color1, Color color2, int x, int y, int xSize, int ySize, int spacing, string[] options)
+			Color selectedColor, Color unselectedColor, int x, int y, int xSize, int ySize, int spacing, string[] options)
 		{
 			// Irrlicht's packed ARGB value is cast to int for System.Drawing.Color.FromArgb; alpha
 			// keeps its top byte.
 			Menu menu = new Menu(new System.Drawing.Font(font, size),
-				new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb((int)color1.ARGB)), new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb((int)color2.ARGB)),
+				new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb((int)selectedColor.ARGB)), new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb((int)unselectedColor.ARGB)),
 				new Vector2Di(x, y), xSize, ySize, spacing, options);
 			menu.Load();
 			// The handler is attached after Load, and the Lua function is looked up on every

@@ -8,9 +8,9 @@ using System.Drawing;
 namespace Iso
 {
     /// <summary>
-    /// Vertical list of text options. Each option is rendered twice, as texturesON in color1 for
-    /// the selected entry and as texturesOFF in color2 for the others, so switching the highlight
-    /// needs no new rendering.
+    /// Vertical list of text options. Each option is rendered twice, as texturesON in
+    /// selectedBrush for the selected entry and as texturesOFF in unselectedBrush for the others,
+    /// so switching the highlight needs no new rendering.
     /// </summary>
     public class Menu
     {
@@ -27,7 +27,7 @@ namespace Iso
         public int selectedIndex;
 
         private Font font;
-        private Brush color1, color2;
+        private Brush selectedBrush, unselectedBrush;
         private Vector2Di position;
         private int xSize, ySize, spacing;
 
@@ -35,7 +35,7 @@ namespace Iso
         private bool pressed = false;
         private int lastIndex = 0;
 
-        public Menu(Font font, Brush color1, Brush color2, Vector2Di position, int xSize, int ySize, int spacing, string[] options)
+        public Menu(Font font, Brush selectedBrush, Brush unselectedBrush, Vector2Di position, int xSize, int ySize, int spacing, string[] options)
         {
             texts = new List<string>(options);
             texturesON = new List<Texture>();
@@ -43,7 +43,7 @@ namespace Iso
             rects = new List<Recti>();
             selectedIndex = 0;
 
-            this.font = font; this.color1 = color1; this.color2 = color2; this.position = position;
+            this.font = font; this.selectedBrush = selectedBrush; this.unselectedBrush = unselectedBrush; this.position = position;
             this.xSize = xSize; this.ySize = ySize; this.spacing = spacing;
         }
 
@@ -70,8 +70,8 @@ namespace Iso
             for (int i = 0; i < texts.Count; i++)
             {
                 rects.Add(new Recti(position.X, position.Y + spacing * i + ySize * i, position.X + xSize, position.Y + spacing * i + ySize * (i + 1)));
-                texturesON.Add(Utility.RenderText(texts[i], rects[i].Width, rects[i].Height, font, color1, System.Drawing.StringAlignment.Near));
-                texturesOFF.Add(Utility.RenderText(texts[i], rects[i].Width, rects[i].Height, font, color2, System.Drawing.StringAlignment.Near));
+                texturesON.Add(Utility.RenderText(texts[i], rects[i].Width, rects[i].Height, font, selectedBrush, System.Drawing.StringAlignment.Near));
+                texturesOFF.Add(Utility.RenderText(texts[i], rects[i].Width, rects[i].Height, font, unselectedBrush, System.Drawing.StringAlignment.Near));
             }
 
             active = true;
