@@ -46,12 +46,12 @@ namespace Iso.Core
 
             if(actionButtonFunction != "")
             {
-                Vector3Df a = sprite.sceneNode.Position;
+                Vector3Df spritePos = sprite.sceneNode.Position;
                 if (Keyboard.IsKeyDown(IrrlichtLime.KeyCode.Return))
                 {
                     // The player must be strictly within distanceTrigger on every axis, a box
                     // rather than a sphere.
-                    if (pos.X < a.X + distanceTrigger && pos.X > a.X - distanceTrigger && pos.Y < a.Y + distanceTrigger && pos.Y > a.Y - distanceTrigger && pos.Z < a.Z + distanceTrigger && pos.Z > a.Z - distanceTrigger)
+                    if (pos.X < spritePos.X + distanceTrigger && pos.X > spritePos.X - distanceTrigger && pos.Y < spritePos.Y + distanceTrigger && pos.Y > spritePos.Y - distanceTrigger && pos.Z < spritePos.Z + distanceTrigger && pos.Z > spritePos.Z - distanceTrigger)
                     {
                         // buttonPressed latches while Enter is held, so the action fires once per
                         // press even if held across frames; it is set even when out of range.

@@ -31,12 +31,12 @@ namespace Iso.Core
         /// </summary>
         public int Check(Vector3Df pos)
         {
-            float si = size / 2;
+            float halfSize = size / 2;
             // The comparisons are strict, so a point on a face is outside. For example, size=4
             // around X=10 accepts 8<X<12.
-            if (pos.X < position.X + si && pos.X > position.X - si &&
-                pos.Y < position.Y + si && pos.Y > position.Y - si &&
-                pos.Z < position.Z + si && pos.Z > position.Z - si)
+            if (pos.X < position.X + halfSize && pos.X > position.X - halfSize &&
+                pos.Y < position.Y + halfSize && pos.Y > position.Y - halfSize &&
+                pos.Z < position.Z + halfSize && pos.Z > position.Z - halfSize)
             {
                 if (type == 1)
                 {

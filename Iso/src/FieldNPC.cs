@@ -56,14 +56,14 @@ namespace Iso
 
             if (actionButtonFunction != "")
             {
-                Vector3Df pos2 = sprite.sceneNode.Position;
+                Vector3Df spritePos = sprite.sceneNode.Position;
 
                 if (Keyboard.IsKeyDown(IrrlichtLime.KeyCode.Return))
                 {
                     // Nearness is a cube of half-size distanceTrigger around the sprite, not a
                     // sphere. buttonPressed makes one key press fire the function once instead of
                     // every frame it is held.
-                    if (pos.X < pos2.X + distanceTrigger && pos.X > pos2.X - distanceTrigger && pos.Y < pos2.Y + distanceTrigger && pos.Y > pos2.Y - distanceTrigger && pos.Z < pos2.Z + distanceTrigger && pos.Z > pos2.Z - distanceTrigger && buttonPressed == false)
+                    if (pos.X < spritePos.X + distanceTrigger && pos.X > spritePos.X - distanceTrigger && pos.Y < spritePos.Y + distanceTrigger && pos.Y > spritePos.Y - distanceTrigger && pos.Z < spritePos.Z + distanceTrigger && pos.Z > spritePos.Z - distanceTrigger && buttonPressed == false)
                     {
                         LuaFunction function = Engine.lua.GetFunction(actionButtonFunction);
                         function.Call(sprite);

@@ -28,9 +28,9 @@ namespace Iso
         {
             // The bounds are strict, so a point on a face counts as outside. For example, size 4
             // at the origin accepts X only in (-2, 2).
-            float s = size / 2;
+            float halfSize = size / 2;
 
-            if (pos.X < position.X + s && pos.X > position.X - s && pos.Y < position.Y + s && pos.Y > position.Y - s && pos.Z < position.Z + s && pos.Z > position.Z - s)
+            if (pos.X < position.X + halfSize && pos.X > position.X - halfSize && pos.Y < position.Y + halfSize && pos.Y > position.Y - halfSize && pos.Z < position.Z + halfSize && pos.Z > position.Z - halfSize)
             {
                 if (type == 1)
                 {

@@ -346,11 +346,11 @@ namespace Iso
                 if(player != null && triggers[i].Check(player.sprite.sceneNode.Position)==2)
                     triggers.RemoveAt(i--);
             }
-            foreach (FieldNPC fn in npcs.Values)
+            foreach (FieldNPC npc in npcs.Values)
             {
                 // NPCs are updated even without a player; they then get null in place of a
                 // position.
-                fn.Update(player == null ? null : player.sprite.sceneNode.Position);
+                npc.Update(player == null ? null : player.sprite.sceneNode.Position);
             }
             if (player != null)
             {

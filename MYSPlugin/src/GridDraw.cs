@@ -22,11 +22,11 @@ namespace MYSPlugin
         TriangleSelector sel;
         MeshSceneNode node;
 
-        public GridDraw(object s)
+        public GridDraw(object parameter)
         {
             // Lua numbers arrive boxed as double, so the value is unboxed as double before the
             // cast to int.
-            size = (int)(double)s;
+            size = (int)(double)parameter;
         }
 
         public void Load()

@@ -48,7 +48,7 @@ namespace MYSPlugin
 
         public void Load()
         {
-            Texture txt = Utility.RenderText(value, texwidth, texheight, new System.Drawing.Font(font, fontSize), new System.Drawing.SolidBrush(color), System.Drawing.StringAlignment.Center);
+            Texture textTexture = Utility.RenderText(value, texwidth, texheight, new System.Drawing.Font(font, fontSize), new System.Drawing.SolidBrush(color), System.Drawing.StringAlignment.Center);
 
             // The quad spans 12 wide (x -6 to 6) and 11 high; v is flipped so the texture shows
             // upright.
@@ -77,7 +77,7 @@ namespace MYSPlugin
             sceneNode = Engine.device.SceneManager.AddMeshSceneNode(mesh,null,-1,position);
             mesh.Drop();
 
-            sceneNode.SetMaterialTexture(0, txt);
+            sceneNode.SetMaterialTexture(0, textTexture);
             sceneNode.SetMaterialFlag(MaterialFlag.Lighting, false);
             sceneNode.SetMaterialType(MaterialType.TransparentAlphaChannelRef);
             sceneNode.SetMaterialFlag(MaterialFlag.BackFaceCulling, false);
