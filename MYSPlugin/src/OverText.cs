@@ -52,14 +52,14 @@ namespace MYSPlugin
 
             // The quad spans 12 wide (x -6 to 6) and 11 high; v is flipped so the texture shows
             // upright.
-            float size = 6;
+            float halfWidth = width / 2;
             MeshBuffer buffer = MeshBuffer.Create(VertexType.Standard, IndexType._32Bit);
             buffer.Append(new Vertex3D[]
 				{
-					new Vertex3D(new Vector3Df(-size, 0,0), new Vector3Df(0,0,0), Color.OpaqueWhite, new Vector2Df(0,1)),
-					new Vertex3D(new Vector3Df(size, 0,0), new Vector3Df(0,0,0), Color.OpaqueWhite, new Vector2Df(1,1)),
-					new Vertex3D(new Vector3Df(-size, height,0), new Vector3Df(0,0,0), Color.OpaqueWhite, new Vector2Df(0,0)),
-					new Vertex3D(new Vector3Df(size, height,0), new Vector3Df(0,0,0), Color.OpaqueWhite, new Vector2Df(1,0)),
+					new Vertex3D(new Vector3Df(-halfWidth, 0,0), new Vector3Df(0,0,0), Color.OpaqueWhite, new Vector2Df(0,1)),
+					new Vertex3D(new Vector3Df(halfWidth, 0,0), new Vector3Df(0,0,0), Color.OpaqueWhite, new Vector2Df(1,1)),
+					new Vertex3D(new Vector3Df(-halfWidth, height,0), new Vector3Df(0,0,0), Color.OpaqueWhite, new Vector2Df(0,0)),
+					new Vertex3D(new Vector3Df(halfWidth, height,0), new Vector3Df(0,0,0), Color.OpaqueWhite, new Vector2Df(1,0)),
 				},
             new uint[]
 				{
